@@ -7,17 +7,6 @@ namespace Calsaria
     {
         #region ListDevicesProgram
 
-        List<string> aListDevicesProgram_InterfaceDeviceNames;
-        bool fListDevicesProgram_ListAll;
-        int nListDevicesProgram_SearchLevel;
-        int nListDevicesProgram_SearchMinAddress;
-        int nListDevicesProgram_SearchMaxAddress;
-        bool fListDevicesProgram_SkipCommonAddressCheck;
-        long nListDevicesProgram_ExtraRoundtripTimespan;
-        bool fListDevicesProgram_ExtendedFormat;
-        bool fListDevicesProgram_DisableAddressResolution;
-        bool fListDevicesProgram_Pending = false;
-
         /// <summary>
         /// Runs the list with the stored parameters. The pending flag is cleared only after
         /// _ListDevices returns, so if it throws, the flag stays set.

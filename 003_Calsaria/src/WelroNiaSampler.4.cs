@@ -136,12 +136,12 @@ namespace Calsaria
                                     nDevicesIndex, 
                                     aDevices, 
                                     pResponseProc,
-                                    WelroNiaMsgType.Basic,
+                                    null,
                                     (nPendingIndex == 0) ? true : false,
                                     10,     // Write
                                     (int)((nSamplingTimeSpan / 20000) - 1),
                                     0,
-                                    "Write Gate Time");
+                                    null); // Write Gate Time
                         
                         break;
                     }
@@ -267,13 +267,13 @@ namespace Calsaria
                                                   nDevicesIndex, 
                                                   aDevices, 
                                                   pResponseProc,
-                                                  WelroNiaMsgType.Basic,
+                                                  null,
                                                   (nPendingIndex == 0) ? true : false,
                                                   0,
                                                   9,     // SetSynchro 1.0
                                                   0,
                                                   0,
-                                                  "Write Synch");
+                                                  null); // Write Synch
                         
                         break;
                     }
@@ -418,12 +418,12 @@ namespace Calsaria
 		                                    nDevicesIndex, 
 		                                    aDevices, 
 		                                    pResponseProc,
-		                                    WelroNiaMsgType.Basic,
+		                                    null,
 		                                    (nPendingIndex == 0) ? true : false,
 		                                    13,     // ReadReg
 		                                    0x20000000,
 		                                    0,
-		                                    "Read Absolut Zero Angle");
+		                                    null); // Read Absolut Zero Angle
                             }
                             else
                             {
@@ -443,12 +443,12 @@ namespace Calsaria
 		                            nDevicesIndex, 
 		                            aDevices, 
 		                            pResponseProc,
-		                            WelroNiaMsgType.Basic,
+		                            null,
 		                            (nPendingIndex == 0) ? true : false,
 		                            2,     // Read
 		                            ((2 + nPendingIndex) << 8), // Address 2..5, High Byte first
 		                            0,
-		                            "Read Absolut Zero Angle");
+		                            null); // Read Absolut Zero Angle
 
                         break;
                     }
@@ -675,12 +675,12 @@ namespace Calsaria
 		                                nDevicesIndex, 
 		                                aDevices, 
 		                                pResponseProc,
-		                                WelroNiaMsgType.Basic,
+		                                null,
 		                                (nPendingIndex == 0) ? true : false,
 		                                13,     // ReadReg
 		                                0x30000000,
 		                                0,
-		                                "Read Relative Zero Angle");
+		                                null); // Read Relative Zero Angle
                         }
                         else
                         {
@@ -700,12 +700,12 @@ namespace Calsaria
 		                            nDevicesIndex, 
 		                            aDevices, 
 		                            pResponseProc,
-		                            WelroNiaMsgType.Basic,
+		                            null,
 		                            (nPendingIndex == 0) ? true : false,
 		                            2,     // Read
 		                            ((6 + nPendingIndex) << 8), // Address 6..9, High Byte first
 		                            0,
-		                            "Read Relative Zero Angle");
+		                            null); // Read Relative Zero Angle
 
                         break;
                     }
@@ -915,12 +915,12 @@ namespace Calsaria
 		                            nDevicesIndex, 
 		                            aDevices, 
 		                            pResponseProc,
-		                            WelroNiaMsgType.Basic,
+		                            null,
 		                            (nPendingIndex == 0) ? true : false,
 		                            13,     // ReadReg
 		                            unchecked((int)0x80000000),
 		                            0,
-		                            "Read Display Mode");
+		                            null); // Read Display Mode
 
                         break;
                     }
@@ -1061,12 +1061,12 @@ namespace Calsaria
 		                            nDevicesIndex, 
 		                            aDevices, 
 		                            pResponseProc,
-		                            WelroNiaMsgType.Basic,
+		                            null,
 		                            (nPendingIndex == 0) ? true : false,
 		                            13,     // ReadReg
 		                            0x40000000,
 		                            0,
-		                            "Read Display Unit");
+		                            null); // Read Display Unit
 
                         break;
                     }
@@ -1212,12 +1212,12 @@ namespace Calsaria
 		                                nDevicesIndex, 
 		                                aDevices, 
 		                                pResponseProc,
-		                                WelroNiaMsgType.Basic,
+		                                null,
 		                                (nPendingIndex == 0) ? true : false,
 		                                13,     // ReadReg
 		                                unchecked((int)0xF0000000),
 		                                0,
-		                                "Read Raw Angle");
+		                                null); // Read Raw Angle
                         }
                         else
                         {
@@ -1236,12 +1236,12 @@ namespace Calsaria
 		                            nDevicesIndex, 
 		                            aDevices, 
 		                            pResponseProc,
-		                            WelroNiaMsgType.Basic,
+		                            null,
 		                            (nPendingIndex == 0) ? true : false,
 		                            2,     // Read
 		                            ((6 + nPendingIndex) << 8), // Address 6..9, High Byte first
 		                            0,
-		                            "Read Raw Angle");
+		                            null); // Read Raw Angle
 
                         break;
                     }
@@ -1251,12 +1251,12 @@ namespace Calsaria
 		                            nDevicesIndex, 
 		                            aDevices, 
 		                            pResponseProc,
-		                            WelroNiaMsgType.Basic,
+		                            null,
 		                            (nPendingIndex == 0) ? true : false,
 		                            2,     // Read
 		                            (((0x9B + (nPendingIndex %  4)) << 8)), // Address 0x9B..0x9E
 		                            0,
-		                            "Read Raw Angle");
+		                            null); // Read Raw Angle
 
                         break;
                     }

@@ -847,14 +847,14 @@ namespace Calsaria
         }
 
         /// <summary>
-        /// The device list comes from this.aDevices(cDevice), not from the caller. If that list is
+        /// The device list comes from WelroNiaSampler.aDevices(cDevice), not from the caller. If that list is
         /// empty, the method returns true without sending anything.
         /// </summary>
         public bool WriteRequestedPeers(WelroNiaDevice cDevice, int nRequestedPeers, long nCycleExecTimeSpan, long nTotalExecTimeSpan)
         {
             long nCycleExecStarted, nTotalExecStarted;
 
-            List<WelroNiaDevice> aDevices = this.aDevices(cDevice);
+            List<WelroNiaDevice> aDevices = WelroNiaSampler.aDevices(cDevice);
 
             if (aDevices.Count > 0)
                 aDevices[0].cPort.ClearQueues();

@@ -1,4 +1,3 @@
-using Calsaria.MiniTC;
 
 namespace Calsaria
 {
@@ -195,6 +194,16 @@ namespace Calsaria
                                                       , Write_FilterType   = 14
                                                       , Read_RawAngle      = 15
                                                       };
+
+    /// <summary>
+    /// Status of a WelroNiaValue; a non-zero status is an error.
+    /// </summary>
+    internal static class WelroNiaStatus { internal const int UnusedX00 = 0x00; internal const int CommunicationFailure = 0x01; }
+
+    /// <summary>
+    /// Frame type that a WelroNiaValue carries as its sequence number.
+    /// </summary>
+    internal static class WelroNiaFrameType { internal const int UnusedX00 = 0x00; }
 
     /// <summary>
     /// Callback invoked with a completed value, as used by ReadSamplingTemperatureAsync.
