@@ -19,6 +19,7 @@ namespace Tests
 
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "RunInstaller.exe") + "\"") { WorkingDirectory = Path.GetTempPath(), UseShellExecute = false };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables.Remove("LD_PRELOAD");
             using (Process p = Process.Start(start))
                 Assert.True(p.WaitForExit(60000));
 
