@@ -416,15 +416,21 @@ namespace Calsaria
                     { if (fTrace == true)
                           WelroNiaTrace.TraceString( true, WelroNiaTrace.DateTimeToString( nDateTimeA ) + " ; "
                           + "WriteSampledDisplayAngle( " + "aDisplayAngle "   + WelroNiaTrace.ValuesToString( aDisplayAngles  ) + " ) ; " );
-                      // No values are sent or stored here. Only the trace output can throw, so the
-                      // method returns true unless tracing fails.
+                      // Each value is stored, with its own time stamps, in the sampled display
+                      // angles of the selected device it names, where ReadSampledDisplayAngle finds it.
+                      if (aDisplayAngles != null)
+                          foreach (WelroNiaValue cDisplayAngle in aDisplayAngles)
+                              for (int nDeviceIndex = 0; nDeviceIndex < aSelectedDevices.Count; nDeviceIndex++)
+                                  if (string.Compare(cDisplayAngle.cDeviceName, aSelectedDevices[nDeviceIndex].cSensorsEntry.cSerialNr) == 0)
+                                      aSelectedDevices[nDeviceIndex].cSampledDisplayAngles.aValues.AddValue(new WelroNiaValue(aSelectedDevices[nDeviceIndex].cPort.nPortIndex, nDeviceIndex,
+                                          cDisplayAngle.nStatus, cDisplayAngle.nSeqNr, cDisplayAngle.nValue, cDisplayAngle.nDateTime1, cDisplayAngle.nDateTime2));
                       if (fTrace == true)
                           { nDateTime2 = WelroNiaTimer.DateTimeNow();
                             WelroNiaTrace.TraceString( false, "fDone " + WelroNiaTrace.BooleanToString( true ) + " ; "
                                                          + "{ ExecTimeSpan " + WelroNiaTrace.TimeSpanToString( nDateTime2 - nDateTimeA ) + " }" );
                           }
                       // A null list is accepted as long as tracing is off or the trace helper
-                      // handles it.
+                      // handles it; a value naming no selected device is left out.
                       fDone = true;
                     }
                 catch (Exception ex)
