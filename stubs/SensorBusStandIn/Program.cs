@@ -79,11 +79,12 @@ namespace SensorBusStandIn
             {
                 case 1: // device code and status: firmware, done, key, chip
                     return (nFirmware << 16) | 0x2000 | (KeyDown ? 0x8000 : 0) | nChip;
-                case 2: // read a byte of memory; live values are latched when their lowest byte is read
-                    if (nChip == ChipMinilevelNT && nAddr == 0x9B)
-                        PutFloat(0x9B, (float)Angle(m));
-                    if (nChip == ChipMinilevelNT && nAddr == 163)
-                        PutFloat(163, (float)(Temperature(m) - 20));
+                case 2: // read a byte of memory; the MinilevelNT refreshes its raw angle and temperature there once a second
+                    if (nChip == ChipMinilevelNT)
+                    {
+                        PutFloat(0x9B, (float)Angle(m - m % 10));
+                        PutFloat(163, (float)(Temperature(m - m % 10) - 20));
+                    }
                     return aMemory[nAddr];
                 case 12: // write a byte, or a page and its verify
                     switch ((nData >> 24) & 0xFF)
