@@ -15,10 +15,10 @@ namespace Tests
         public readonly string Port;
         readonly Process process;
 
-        public StandInBus()
+        public StandInBus(bool switchBox = true)
         {
             Port = "/dev/ttyUSB" + Interlocked.Increment(ref nextPort);
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SensorBusStandIn.exe") + "\" " + Port)
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SensorBusStandIn.exe") + "\" " + Port + (switchBox ? "" : " --no-switch-box"))
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,

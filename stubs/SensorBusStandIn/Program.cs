@@ -4,9 +4,10 @@
 // WelroNiaPort's frame. Each sensor keeps its own byte memory, which the library's reads and
 // writes act on, and measures an angle and a temperature of its own that drift over time, with a
 // new measurement (and sequence number) every 100 ms. A line "key" on standard input presses the
-// ClinoPlus key. A process that opens the port needs stubs/ptymodem (LD_PRELOAD) under Mono.
+// ClinoPlus key; with --no-switch-box the bus has no switch box. A process that opens the port
+// needs stubs/ptymodem (LD_PRELOAD) under Mono.
 //
-//   mono SensorBusStandIn.exe [link name]
+//   mono SensorBusStandIn.exe [link name] [--no-switch-box]
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -163,11 +164,13 @@ namespace SensorBusStandIn
             new Sensor(Sensor.ChipClinoPlus, 210, 1, 12345, 0.25, 21.0),
             new Sensor(Sensor.ChipMinilevelNT, 120, 2, 23456, -0.5, 22.0),
         };
-        static readonly SwitchBox cSwitchBox = new SwitchBox();
+        static SwitchBox cSwitchBox = new SwitchBox();
 
         static int Main(string[] args)
         {
             string cLink = args.Length > 0 ? args[0] : "/dev/ttyUSB90";
+            if (Array.IndexOf(args, "--no-switch-box") >= 0)
+                cSwitchBox = null;
             int nMaster = posix_openpt(O_RDWR | O_NOCTTY);
             if (nMaster < 0 || grantpt(nMaster) != 0 || unlockpt(nMaster) != 0)
             {
@@ -184,7 +187,7 @@ namespace SensorBusStandIn
                 Console.Error.WriteLine("cannot link " + cLink + ": errno " + Marshal.GetLastWin32Error());
                 return 1;
             }
-            Console.WriteLine("ready " + cLink + " -> " + cSlave + ": ClinoPlus at 1 (serial 12345), MinilevelNT at 2 (serial 23456), switch box at 254");
+            Console.WriteLine("ready " + cLink + " -> " + cSlave + ": ClinoPlus at 1 (serial 12345), MinilevelNT at 2 (serial 23456)" + (cSwitchBox != null ? ", switch box at 254" : ""));
             Console.Out.Flush();
 
             Thread cInput = new Thread(ReadCommands) { IsBackground = true };
@@ -278,7 +281,7 @@ namespace SensorBusStandIn
         static int? Answer(int nFormat, int nAddress, int nOpcode, int nData, byte[] aExtra)
         {
             if (nFormat == FormatWelroNia57600 && nAddress == 254)
-                return cSwitchBox.Answer(nOpcode, nData);
+                return cSwitchBox != null ? cSwitchBox.Answer(nOpcode, nData) : null;
             if (nFormat != FormatWelroNia9600)
                 return null;
             if (nAddress == 255)
