@@ -46,7 +46,7 @@ namespace Tests
                 }
                 finally
                 {
-                    bus485.TerminateAllChildThreads();
+                    WelroNiaSamplingTests.Terminate(bus485);
                 }
             }
         }

@@ -11,40 +11,26 @@ namespace Tests
 {
     public class WelroNiaBusTests
     {
-        static void Terminate(WelroNia bus485)
-        {
-            for (int n = 0; n < 50 && !bus485.TerminateAllChildThreads(); n++)
-                Thread.Sleep(100);
-        }
-
         [Fact]
         public void WritesAndReadsEepromBytesAndPages()
         {
-            using (StandInBus bus = new StandInBus())
+            WelroNiaSamplingTests.WithConnectedSensors((bus, bus485) =>
             {
-                WelroNia bus485 = WelroNiaSamplingTests.Connect(bus);
-                try
-                {
-                    WelroNiaEepromData single = new WelroNiaEepromData(StandInBus.MinilevelNT, 0x50, 1) { aEepromData = new byte[] { 0xA7 } };
-                    WelroNiaEepromData page = new WelroNiaEepromData(StandInBus.ClinoPlus, 0x60, 4) { aEepromData = new byte[] { 1, 2, 3, 4 } };
-                    List<WelroNiaEepromData> written = bus485.WriteEepromData(new List<WelroNiaEepromData> { single, page });
-                    Assert.Equal(new[] { 0, 0 }, new[] { written[0].nStatus, written[1].nStatus });
+                WelroNiaEepromData single = new WelroNiaEepromData(StandInBus.MinilevelNT, 0x50, 1) { aEepromData = new byte[] { 0xA7 } };
+                WelroNiaEepromData page = new WelroNiaEepromData(StandInBus.ClinoPlus, 0x60, 4) { aEepromData = new byte[] { 1, 2, 3, 4 } };
+                List<WelroNiaEepromData> written = bus485.WriteEepromData(new List<WelroNiaEepromData> { single, page });
+                Assert.Equal(new[] { 0, 0 }, new[] { written[0].nStatus, written[1].nStatus });
 
-                    List<WelroNiaEepromData> read = bus485.ReadEepromData(new List<WelroNiaEepromData>
-                    {
-                        new WelroNiaEepromData(StandInBus.MinilevelNT, 0x50, 1),
-                        new WelroNiaEepromData(StandInBus.ClinoPlus, 0x5F, 6),
-                        new WelroNiaEepromData("X9999C", 0x60, 1),
-                    });
-                    Assert.Equal(new byte[] { 0xA7 }, read[0].aEepromData);
-                    Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 0 }, read[1].aEepromData);
-                    Assert.Equal(new[] { 0, 0, 2 }, new[] { read[0].nStatus, read[1].nStatus, read[2].nStatus });
-                }
-                finally
+                List<WelroNiaEepromData> read = bus485.ReadEepromData(new List<WelroNiaEepromData>
                 {
-                    Terminate(bus485);
-                }
-            }
+                    new WelroNiaEepromData(StandInBus.MinilevelNT, 0x50, 1),
+                    new WelroNiaEepromData(StandInBus.ClinoPlus, 0x5F, 6),
+                    new WelroNiaEepromData("X9999C", 0x60, 1),
+                });
+                Assert.Equal(new byte[] { 0xA7 }, read[0].aEepromData);
+                Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 0 }, read[1].aEepromData);
+                Assert.Equal(new[] { 0, 0, 2 }, new[] { read[0].nStatus, read[1].nStatus, read[2].nStatus });
+            });
         }
 
         [Fact]
@@ -62,7 +48,7 @@ namespace Tests
                 }
                 finally
                 {
-                    Terminate(bus485);
+                    WelroNiaSamplingTests.Terminate(bus485);
                 }
             }
         }
@@ -70,22 +56,14 @@ namespace Tests
         [Fact]
         public void TransfersAMessageAndHandsBackTheReply()
         {
-            using (StandInBus bus = new StandInBus())
+            WelroNiaSamplingTests.WithConnectedSensors((bus, bus485) =>
             {
-                WelroNia bus485 = WelroNiaSamplingTests.Connect(bus);
-                try
-                {
-                    // Read byte 0x0A, the low byte of the ClinoPlus serial 12345 (0x3039), at its own address.
-                    WelroNiaTransferMsg message = bus485.TransferMsg(new List<WelroNiaTransferMsg> { new WelroNiaTransferMsg(StandInBus.ClinoPlus, -1, -1, 2, 0x0A << 8) })[0];
-                    Assert.Equal(0, message.nStatus);
-                    Assert.Equal(1, message.nRS485Address);
-                    Assert.Equal(0x39, message.nInputData);
-                }
-                finally
-                {
-                    Terminate(bus485);
-                }
-            }
+                // Read byte 0x0A, the low byte of the ClinoPlus serial 12345 (0x3039), at its own address.
+                WelroNiaTransferMsg message = bus485.TransferMsg(new List<WelroNiaTransferMsg> { new WelroNiaTransferMsg(StandInBus.ClinoPlus, -1, -1, 2, 0x0A << 8) })[0];
+                Assert.Equal(0, message.nStatus);
+                Assert.Equal(1, message.nRS485Address);
+                Assert.Equal(0x39, message.nInputData);
+            });
         }
 
         [Fact]
@@ -109,7 +87,7 @@ namespace Tests
                 }
                 finally
                 {
-                    Terminate(bus485);
+                    WelroNiaSamplingTests.Terminate(bus485);
                 }
             }
         }
@@ -127,7 +105,7 @@ namespace Tests
                 }
                 finally
                 {
-                    Terminate(bus485);
+                    WelroNiaSamplingTests.Terminate(bus485);
                 }
             }
         }
@@ -153,7 +131,7 @@ namespace Tests
                 Assert.Contains("SelectPorts( aPortNames", trace);
                 Assert.Contains("/dev/no-such-port", trace);
                 Assert.Contains("ConnectedPorts()", trace);
-                Terminate(bus485);
+                WelroNiaSamplingTests.Terminate(bus485);
 
                 File.Delete("WelroNiaTrace.txt");
                 using (WelroNiaAPI api = new WelroNiaAPI())
@@ -177,10 +155,7 @@ namespace Tests
             {
                 WelroNiaAPI api = new WelroNiaAPI();
                 Assert.True(api.Initialize(false, false));
-                Assert.True(api.SelectPorts("1$" + bus.Port + "$"));
-                Assert.Equal(StandInBus.Both, api.ListDevices("1$00000C$", true, false, false));
-                Assert.True(api.SelectDevices(StandInBus.Both));
-                Assert.Equal(StandInBus.Both, api.ConnectDevices());
+                WelroNiaSamplingTests.Connect(api, bus);
                 Assert.True(api.StartSampling("0$", 100, 60000));
                 Thread.Sleep(500);
 
