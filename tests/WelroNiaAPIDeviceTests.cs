@@ -29,10 +29,8 @@ namespace Tests
         {
             using (StandInBus bus = new StandInBus())
             {
-                WelroNia bus485 = new WelroNia(false);
-                try
+                WelroNiaSamplingTests.WithSelectedPort(bus, bus485 =>
                 {
-                    Assert.True(bus485.SelectPorts(new List<string> { bus.Port }));
                     List<string> names = bus485.ListDevices(new List<string> { "00000C" }, true, 0, 1, 20, false, 0, false, false);
                     Assert.Equal(new[] { StandInBus.ClinoPlus, StandInBus.MinilevelNT }, names);
                     Assert.True(bus485.SelectDevices(names));
@@ -43,11 +41,7 @@ namespace Tests
                     Assert.Equal(1, info.nRS485Address);
                     Assert.Equal(210, info.nFirmware);
                     Assert.True(bus485.DisconnectDevices());
-                }
-                finally
-                {
-                    WelroNiaSamplingTests.Terminate(bus485);
-                }
+                });
             }
         }
 

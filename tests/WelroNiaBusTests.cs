@@ -38,18 +38,12 @@ namespace Tests
         {
             using (StandInBus bus = new StandInBus())
             {
-                WelroNia bus485 = new WelroNia(false);
-                try
+                WelroNiaSamplingTests.WithSelectedPort(bus, bus485 =>
                 {
-                    Assert.True(bus485.SelectPorts(new List<string> { bus.Port }));
                     // Byte 0 holds the sensor's bus address, 1.
                     WelroNiaEepromData address = new WelroNiaEepromData(0, 0, 1);
                     Assert.Equal(new byte[] { 0 }, bus485.ReadEepromData(new List<WelroNiaEepromData> { address })[0].aEepromData);
-                }
-                finally
-                {
-                    WelroNiaSamplingTests.Terminate(bus485);
-                }
+                });
             }
         }
 

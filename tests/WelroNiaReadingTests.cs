@@ -116,30 +116,19 @@ namespace Tests
         {
             using (StandInBus bus = new StandInBus())
             {
-                WelroNia bus485 = new WelroNia(false);
-                try
+                WelroNiaSamplingTests.WithSelectedPort(bus, bus485 =>
                 {
                     // Before ConnectDevices nothing is read or written.
-                    Assert.True(bus485.SelectPorts(new List<string> { bus.Port }));
                     Assert.Empty(bus485.ReadAbsZeroAngle(-1));
                     Assert.False(bus485.WriteAbsZeroAngle(new List<WelroNiaValue> { Named(StandInBus.ClinoPlus, 0.2) }));
                     Assert.False(bus485.ReadKeyStatus(0));
-                }
-                finally
-                {
-                    WelroNiaSamplingTests.Terminate(bus485);
-                }
-                bus485 = WelroNiaSamplingTests.Connect(bus);
-                try
+                });
+                WelroNiaSamplingTests.WithConnectedSensors(bus, bus485 =>
                 {
                     // A name that is not selected.
                     Assert.Empty(bus485.ReadAbsZeroAngle(new List<string> { "X9999C" }));
                     Assert.Equal(0.01, bus485.ReadAbsZeroAngle(0).Single().nValue, 6);
-                }
-                finally
-                {
-                    WelroNiaSamplingTests.Terminate(bus485);
-                }
+                });
             }
         }
     }

@@ -27,16 +27,34 @@ namespace Tests
         internal static void WithConnectedSensors(Action<StandInBus, WelroNia> job)
         {
             using (StandInBus bus = new StandInBus())
+                WithConnectedSensors(bus, bus485 => job(bus, bus485));
+        }
+
+        internal static void WithConnectedSensors(StandInBus bus, Action<WelroNia> job)
+        {
+            WelroNia bus485 = Connect(bus);
+            try
             {
-                WelroNia bus485 = Connect(bus);
-                try
-                {
-                    job(bus, bus485);
-                }
-                finally
-                {
-                    Terminate(bus485);
-                }
+                job(bus485);
+            }
+            finally
+            {
+                Terminate(bus485);
+            }
+        }
+
+        /// <summary>Runs a job on a fresh instance with only the stand-in's port selected, and ends it afterwards.</summary>
+        internal static void WithSelectedPort(StandInBus bus, Action<WelroNia> job)
+        {
+            WelroNia bus485 = new WelroNia(false);
+            try
+            {
+                Assert.True(bus485.SelectPorts(new List<string> { bus.Port }));
+                job(bus485);
+            }
+            finally
+            {
+                Terminate(bus485);
             }
         }
 
@@ -174,23 +192,16 @@ namespace Tests
         {
             using (StandInBus bus = new StandInBus())
             {
-                WelroNia bus485 = new WelroNia(false);
-                try
+                WithSelectedPort(bus, bus485 =>
                 {
                     // Before ConnectDevices nothing is sampled.
-                    Assert.True(bus485.SelectPorts(new List<string> { bus.Port }));
                     Assert.True(bus485.StartSampling(new List<string>(), 1000000L, 600000000L));
                     Thread.Sleep(500);
                     Assert.Empty(bus485.ReadSampledDisplayAngle(-1, 0, 0, 0));
                     Assert.True(bus485.StopSampling());
-                }
-                finally
-                {
-                    Terminate(bus485);
-                }
+                });
 
-                bus485 = Connect(bus);
-                try
+                WithConnectedSensors(bus, bus485 =>
                 {
                     // A memory span of 0 keeps only values that have not ended before the read.
                     Assert.True(bus485.StartSampling(new List<string> { "DisplayAngle" }, 1000000L, 0));
@@ -209,11 +220,7 @@ namespace Tests
                     Assert.Equal(new[] { StandInBus.ClinoPlus, StandInBus.MinilevelNT },
                         bus485.ReadSampledDisplayAngle(new List<string> { "X9999C" }, 0, 0, 0).Select(v => v.cDeviceName).Distinct());
                     Assert.True(bus485.StopSampling());
-                }
-                finally
-                {
-                    Terminate(bus485);
-                }
+                });
             }
         }
     }
