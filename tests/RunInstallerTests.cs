@@ -23,7 +23,7 @@ namespace Tests
             using (Process p = Process.Start(start))
                 Assert.True(p.WaitForExit(60000));
 
-            string expected = IntPtr.Size == 8 ? "dpinst-amd64" : "dpinst-x86";
+            string expected = Environment.Is64BitOperatingSystem ? "dpinst-amd64" : "dpinst-x86";
             Assert.Equal(new[] { "/S /SE" }, File.ReadAllLines(Path.Combine(dir, expected + ".args")));
             Directory.Delete(dir, true);
         }

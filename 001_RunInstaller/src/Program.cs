@@ -21,9 +21,9 @@ namespace RunInstaller
                 // directory.
                 String cd = Path.GetDirectoryName( Assembly.GetExecutingAssembly().Location );
 
-				// IntPtr.Size reflects this process, not the OS: a 32-bit process on 64-bit
-				// Windows gets 4 and picks the x86 installer.
-				if( IntPtr.Size == 8 )
+				// The installer follows the OS, not this process: a 32-bit process on 64-bit
+				// Windows still needs the amd64 installer.
+				if( Environment.Is64BitOperatingSystem )
 					processName = cd + @"\dpinst-amd64.exe";
 				else
 					processName = cd + @"\dpinst-x86.exe";
