@@ -15,10 +15,10 @@ namespace Tests
         public readonly string Port;
         readonly Process process;
 
-        public StandInBus(bool switchBox = true)
+        public StandInBus(bool switchBox = true, bool namelessSensor = false)
         {
             Port = "/dev/ttyUSB" + Interlocked.Increment(ref nextPort);
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SensorBusStandIn.exe") + "\" " + Port + (switchBox ? "" : " --no-switch-box"))
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SensorBusStandIn.exe") + "\" " + Port + (switchBox ? "" : " --no-switch-box") + (namelessSensor ? " --nameless-sensor" : ""))
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,

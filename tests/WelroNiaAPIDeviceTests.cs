@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading;
 using Calsaria;
 using WBAPI;
 using Xunit;
@@ -42,6 +43,22 @@ namespace Tests
                     Assert.Equal(210, info.nFirmware);
                     Assert.True(bus485.DisconnectDevices());
                 });
+            }
+        }
+
+        [Fact]
+        public void DeviceThatNamesNoDeviceIsLeftOutAndTheScanEnds()
+        {
+            using (StandInBus bus = new StandInBus(namelessSensor: true))
+            {
+                WelroNia bus485 = new WelroNia(false);
+                Assert.True(bus485.SelectPorts(new List<string> { bus.Port }));
+                List<string> names = null;
+                Thread scan = new Thread(() => names = bus485.ListDevices(new List<string> { "00000C" }, true, 0, 1, 8, false, 0, false, false)) { IsBackground = true };
+                scan.Start();
+                Assert.True(scan.Join(120000), "the scan did not end");
+                Assert.Equal(new[] { StandInBus.ClinoPlus, StandInBus.MinilevelNT }, names);
+                WelroNiaSamplingTests.Terminate(bus485);
             }
         }
 

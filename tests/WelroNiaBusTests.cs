@@ -96,6 +96,8 @@ namespace Tests
                 {
                     Assert.Equal(WelroNiaSwitchBoxPowerState.psNoSwitchBoxDevice, bus485.SwitchBoxPower(bus.Port, WelroNiaSwitchBoxPowerState.psOn));
                     Assert.Equal(WelroNiaSwitchBoxPowerState.psCommError, bus485.SwitchBoxPower("/dev/no-such-port", WelroNiaSwitchBoxPowerState.psOn));
+                    // No port list: nothing is switched, and the call hands back an empty list.
+                    Assert.Empty(bus485.SwitchBoxPower((List<string>)null, WelroNiaSwitchBoxPowerState.psOn));
                 }
                 finally
                 {

@@ -4,14 +4,15 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Calsaria;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>
-    /// WelroNiaPort against a pseudo-terminal whose other end the test holds: the test reads the
-    /// request frames and writes the replies, good and bad, itself.
+    /// WelroNiaPort, and the sampler's requests over it, against a pseudo-terminal whose other end
+    /// the test holds: the test reads the request frames and writes the replies, good and bad, itself.
     /// </summary>
     public class WelroNiaPortTests : IDisposable
     {
@@ -173,6 +174,23 @@ namespace Tests
             int after = port.EnqueueMessage(WelroNiaDeviceType.None, false, true, 7, 1, 1, 0, 0, null);
             Assert.True(after > inFlight + 1);
             Assert.Equal(7, Receive(100)[3]);
+        }
+
+        [Fact]
+        public void QuietModeAddressReplyIsStoredForADeviceWhoseTypeWasCleared()
+        {
+            // The quiet-mode clear leaves the device's type None; the address it then reports still counts.
+            port.AssignMsgType(WelroNiaMsgType.WelroNiaExtFrame_9600);
+            WelroNia bus485 = new WelroNia(false);
+            WelroNiaDevice device = new WelroNiaDevice("A2345C", WelroNiaDeviceType.None, port, 1, 1);
+            Task<bool> set = Task.Run(() =>
+                new WelroNiaSampler(bus485).SetQuietModeSerialNrAndReadRS485Address(WelroNiaSampler.aDevices(device), 30000000L, 30000000L - 1));
+            byte[] request = Receive(1000, 16);
+            Assert.Equal(14, request[5]);
+            Send(Reply(3, request[2], 0xFF, 9));
+            Assert.True(set.Result);
+            Assert.Equal(9, device.cSensorsEntry.nRS485Address);
+            WelroNiaSamplingTests.Terminate(bus485);
         }
 
         [Fact]

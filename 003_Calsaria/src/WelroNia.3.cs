@@ -538,23 +538,28 @@ namespace Calsaria
                                         }
 
                                         // Single bytes, and every byte of the Zeromatic21/22 axis
-                                        // types, go through WriteEepromByte, which writes only
-                                        // aEepromData[0] at nEepromAddress; the remaining bytes of
-                                        // a longer array are not written on that path.
+                                        // types, go through WriteEepromByte one byte at a time, to
+                                        // consecutive addresses from nEepromAddress on; a byte that
+                                        // is never written marks the entry with status 1.
                                         if (aWelroNiaEepromData[nWelroNiaEepromData].aEepromData.Length < 2 || fPatch)
                                         {
-                                            for (nRead = 0; nRead < 10; nRead++)
+                                            for (int nByte = 0; nByte < aWelroNiaEepromData[nWelroNiaEepromData].aEepromData.Length; nByte++)
                                             {
-                                                cSampler = new WelroNiaSampler(this);
-                                                if (cSampler.WriteEepromByte(WelroNiaSampler.aDevices(cDevice), cDevice.cPort.OneMessageRoundtripTime(), cDevice.cPort.OneMessageRoundtripTime() - 1))
+                                                cDevice.nReadWriteEeprom_EepromAddress = aWelroNiaEepromData[nWelroNiaEepromData].nEepromAddress + nByte;
+                                                cDevice.nReadWriteEeprom_EepromData = aWelroNiaEepromData[nWelroNiaEepromData].aEepromData[nByte];
+                                                for (nRead = 0; nRead < 10; nRead++)
                                                 {
-                                                    break;
+                                                    cSampler = new WelroNiaSampler(this);
+                                                    if (cSampler.WriteEepromByte(WelroNiaSampler.aDevices(cDevice), cDevice.cPort.OneMessageRoundtripTime(), cDevice.cPort.OneMessageRoundtripTime() - 1))
+                                                    {
+                                                        break;
+                                                    }
                                                 }
-                                            }
 
-                                            if (nRead == 10)
-                                            {
-                                                aWelroNiaEepromData[nWelroNiaEepromData].nStatus = 1;
+                                                if (nRead == 10)
+                                                {
+                                                    aWelroNiaEepromData[nWelroNiaEepromData].nStatus = 1;
+                                                }
                                             }
                                         }
                                         else

@@ -40,11 +40,10 @@ namespace Calsaria
                       WelroNiaTrace.TraceString( true, WelroNiaTrace.DateTimeToString( WelroNiaTimer.DateTimeNow() ) + " <--- Catch ---> ; { "
                                                   + ex.Message + " } ; { ExecTimeSpan " + WelroNiaTrace.TimeSpanToString( nDateTime2 - nDateTime1 ) + " }" );
                       // On any failure the result holds one psUnknownError per requested port
-                      // name, so callers can still pair results with their input by position.
+                      // name, so callers can still pair results with their input by position; a
+                      // null aPortName requests none and gives an empty list.
                       aWelroNiaSwitchBoxPowerState = new List<WelroNiaSwitchBoxPowerState>( );
-                      // This loop walks aPortName, so when aPortName is null the exception raised
-                      // here is not caught by this handler.
-                      foreach ( String sPortName in aPortName )
+                      foreach ( String sPortName in aPortName ?? new List<String>( ) )
                               aWelroNiaSwitchBoxPowerState.Add( WelroNiaSwitchBoxPowerState.psUnknownError );
                     }
               }

@@ -401,9 +401,10 @@ namespace Calsaria
                         }
                         else
                         {
-                            // A device whose reply was counted but whose entry is not valid stays
-                            // assumed and is checked again in a later pass.
-                            eAddressScanState[nAddress] = WelroNiaAddressScanState.SingleDeviceAssumed;
+                            // A device that answered every command but whose entry is not valid
+                            // would give the same entry again: its address stays taken and the
+                            // device is left out of the list.
+                            eAddressScanState[nAddress] = WelroNiaAddressScanState.SingleDeviceValidated;
                         }
                     }
                     break;

@@ -588,12 +588,12 @@ namespace Calsaria
                                                                 if (cSubDevice.cSensorsEntry.IsValid())
                                                                 {
                                                                     // Each valid sensor fills cSource1Nr or cSource2Nr
-                                                                    // on every listed item whose entry number matches.
-                                                                    // This covers the whole result list, including items
-                                                                    // from devices scanned earlier. The sensor is added
-                                                                    // only after this loop, so it is never matched
-                                                                    // against itself.
-                                                                    for (nSensors = 0; nSensors < aList.Count; nSensors++)
+                                                                    // on every item of this meter, from the meter itself
+                                                                    // on, whose entry number matches; items of meters
+                                                                    // scanned earlier keep their own sources. The sensor
+                                                                    // is added only after this loop, so it is never
+                                                                    // matched against itself.
+                                                                    for (nSensors = aList.IndexOf(cDevice); nSensors < aList.Count; nSensors++)
                                                                     {
                                                                         // An entry of 0 means no source is set, so those
                                                                         // items are never linked.

@@ -729,7 +729,7 @@ namespace Calsaria
       bool fConsistent = true;
       foreach (WelroNiaDevice cDevice in this.aSelectedDevices)
       {
-        if (!this.aSelectedDevices.Contains(cDevice))
+        if (this.aSelectedDevices.IndexOf(cDevice) != this.aSelectedDevices.LastIndexOf(cDevice))
         {
           fConsistent = false;
         }

@@ -341,9 +341,8 @@ namespace Calsaria {
 						}
 
 						// Loops until no address in 1..8 is still SingleDeviceAssumed. Validation
-						// either promotes an address or frees it, and a failed serial read sets it
-						// back to Assumed for another attempt, so a device that identifies but
-						// never gives a valid serial keeps this loop running.
+						// either promotes an address or frees it; a device that identifies but gives
+						// no valid serial keeps its validated address and is left out of the list.
 						for (;;) {
 							Boolean fDone = true;
 
@@ -416,7 +415,7 @@ namespace Calsaria {
 												break;
 										}
 									} else {
-										eAddressScanState[nAddress] = WelroNiaAddressScanState.SingleDeviceAssumed;
+										eAddressScanState[nAddress] = WelroNiaAddressScanState.SingleDeviceValidated;
 									}
 								}
 							}
@@ -483,7 +482,7 @@ namespace Calsaria {
 									cRemoteDevice.cSensorsEntry.cParentNr = cAnchorDevice.cSensorsEntry.cSerialNr;
 									aPortDevices.Add (cRemoteDevice);
 								} else {
-									eAddressScanState[nAddress] = WelroNiaAddressScanState.SingleDeviceAssumed;
+									eAddressScanState[nAddress] = WelroNiaAddressScanState.SingleDeviceValidated;
 								}
 							}
 						}
@@ -549,7 +548,7 @@ namespace Calsaria {
 
 		/// <summary>
 		/// MiniTCFunk counterpart of the Levelmeter2000 scan. It probes address 0 for up to the
-		/// same window, then resolves addresses 1 to 8 with the same Assumed, Validated, retry
+		/// same window, then resolves addresses 1 to 8 with the same Assumed and Validated
 		/// cycle. An anchor of any other type yields an empty list.
 		/// </summary>
 		private List<WelroNiaDevice> _ScanDevicesAtPort_MiniTCFunk (WelroNiaPort cPort, WelroNiaMsgType eMsgType, WelroNiaDevice cAnchorDevice, Boolean fDisableAddressResolution, Int64 nListTag) {
@@ -643,7 +642,7 @@ namespace Calsaria {
 									cRemoteDevice.cSensorsEntry.cParentNr = cAnchorDevice.cSensorsEntry.cSerialNr;
 									aPortDevices.Add (cRemoteDevice);
 								} else {
-									eAddressScanState[nAddress] = WelroNiaAddressScanState.SingleDeviceAssumed;
+									eAddressScanState[nAddress] = WelroNiaAddressScanState.SingleDeviceValidated;
 								}
 							}
 						}

@@ -119,6 +119,7 @@ namespace Calsaria
             }
             catch
             {
+                return false;
             }
             return true;
         }

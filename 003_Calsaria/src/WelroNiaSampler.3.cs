@@ -817,6 +817,10 @@ namespace Calsaria
 				cWelroNiaDevice		   = (WelroNiaDevice)cResponseData[nPendingIndex, nDevicesIndex];
 				switch (cWelroNiaDevice.cSensorsEntry.eType)
 				{
+					// None is accepted here because ClearQuietMode_Command resets the type to
+					// None; without this case those devices would be marked done without storing
+					// their address.
+					case WelroNiaDeviceType.None:
 					case WelroNiaDeviceType.NivelSWISS_D:
 					case WelroNiaDeviceType.BlueMETER:
 					case WelroNiaDeviceType.calsariaCLINO_3D_AxisX:

@@ -354,11 +354,14 @@ namespace Calsaria
                         (aDevices[nDevicesIndex].cSensorsEntry.eType == WelroNiaDeviceType.Cube_AxisZ))
                     {
                         // Only the first ZeroPlus or Cube device in the list is sent the command
-                        // in each cycle, because the loop stops at the first match. Devices of
-                        // other types are never passed to WriteSynch_Command here.
+                        // in each cycle. Every other device is marked done, so the list completes
+                        // with that one reply.
                         WriteSynch_Command(0, nDevicesIndex, aDevices, WriteGateTime_Response);
+                        while (++nDevicesIndex < aDevices.Count)
+                            SetDone(0, nDevicesIndex);
                         break;
                     }
+                    SetDone(0, nDevicesIndex);
                 }
 
                 long nCalcOperationTime = WelroNiaTimer.DateTimeNow();

@@ -67,9 +67,9 @@ namespace Calsaria
             OpenPendingList(1, aDevices.Count);
             for (i = 0; i < aDevices.Count; i++)
             {
-                // Group IDs are zeroed before the query. A device that never answers is left with
-                // 0 when the method returns false.
-                aDevices[i].cSensorsEntry.nGroupID = 0;
+                // Member bits are zeroed before the query. A device that never answers is left
+                // with 0 when the method returns false.
+                aDevices[i].nGroupHandling_MemberBits = 0;
             }
             nTotalTimeStart = WelroNiaTimer.DateTimeNow();
             // Each outer pass sends again to every device still pending, then listens for up to

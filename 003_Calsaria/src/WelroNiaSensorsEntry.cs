@@ -1055,6 +1055,7 @@ namespace Calsaria
 						case WelroNiaDeviceType.Zeromatic21_AxisX:
 						case WelroNiaDeviceType.Zeromatic21_AxisY:
 						case WelroNiaDeviceType.Zeromatic22_AxisX:
+						case WelroNiaDeviceType.Zeromatic22_AxisY:
 						case WelroNiaDeviceType.ClinoPlus:
 						case WelroNiaDeviceType.BlueUSBAdaptor2:
 							eMsgType = WelroNiaMsgType.WelroNia_9600;

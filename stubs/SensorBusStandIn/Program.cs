@@ -4,10 +4,12 @@
 // WelroNiaPort's frame. Each sensor keeps its own byte memory, which the library's reads and
 // writes act on, and measures an angle and a temperature of its own that drift over time, with a
 // new measurement (and sequence number) every 100 ms. A line "key" on standard input presses the
-// ClinoPlus key; with --no-switch-box the bus has no switch box. A process that opens the port
-// needs stubs/ptymodem (LD_PRELOAD) under Mono.
+// ClinoPlus key; with --no-switch-box the bus has no switch box. With --nameless-sensor a third
+// device at bus address 3 gives the device code of a BlueCLINO but answers its identity request
+// with 0, which names no device. A process that opens the port needs stubs/ptymodem (LD_PRELOAD)
+// under Mono.
 //
-//   mono SensorBusStandIn.exe [link name] [--no-switch-box]
+//   mono SensorBusStandIn.exe [link name] [--no-switch-box] [--nameless-sensor]
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -19,7 +21,7 @@ namespace SensorBusStandIn
 {
     class Sensor
     {
-        public const int ChipZeroPlus = 0x003, ChipMinilevelNT = 0x004, ChipClinoPlus = 0x006;
+        public const int ChipZeroPlus = 0x003, ChipMinilevelNT = 0x004, ChipClinoPlus = 0x006, ChipBlueClino = 0x01D;
         const long nMeasurementPeriod = 1000000L; // 100 ms in ticks
         static readonly long nStart = DateTime.UtcNow.Ticks;
 
@@ -115,10 +117,12 @@ namespace SensorBusStandIn
                         double nSlope = nRefCount > 32000 ? 273 : 379;
                         return (int)Math.Round(nRefCount + (Temperature(m) - nRefCelsius) * nSlope) & 0xFFFF;
                     }
+                case 14: // serial and address writes: no answer; a BlueCLINO's identity request: 0, no device
+                    return nChip == ChipBlueClino && nData == 0 ? 0 : (int?)null;
                 case 5: // calibration frequencies
                 case 6:
                     return nSeq | ((int)Math.Round((nOpcode == 5 ? 50000 : 60000) + Angle(m) * 1000 + (Temperature(m) - 20) * 10) & 0x0FFFFFFF);
-                default: // serial and address writes (14) and anything else: no answer
+                default: // anything else: no answer
                     return null;
             }
         }
@@ -171,6 +175,8 @@ namespace SensorBusStandIn
             string cLink = args.Length > 0 ? args[0] : "/dev/ttyUSB90";
             if (Array.IndexOf(args, "--no-switch-box") >= 0)
                 cSwitchBox = null;
+            if (Array.IndexOf(args, "--nameless-sensor") >= 0)
+                aSensors.Add(new Sensor(Sensor.ChipBlueClino, 100, 3, 0, 0.0, 20.0));
             int nMaster = posix_openpt(O_RDWR | O_NOCTTY);
             if (nMaster < 0 || grantpt(nMaster) != 0 || unlockpt(nMaster) != 0)
             {
