@@ -14,22 +14,22 @@ namespace RunInstaller
         {
             try
             {
-                string parameter = "/S /SE";
-                string processName;
+                string arguments = "/S /SE";
+                string installerPath;
 
                 // Installers are looked up beside this executable, not in the current working
                 // directory.
-                String cd = Path.GetDirectoryName( Assembly.GetExecutingAssembly().Location );
+                string exeFolder = Path.GetDirectoryName( Assembly.GetExecutingAssembly().Location );
 
-				// The installer follows the OS, not this process: a 32-bit process on 64-bit
-				// Windows still needs the amd64 installer.
-				if( Environment.Is64BitOperatingSystem )
-					processName = cd + @"\dpinst-amd64.exe";
-				else
-					processName = cd + @"\dpinst-x86.exe";
+                // The installer follows the OS, not this process: a 32-bit process on 64-bit
+                // Windows still needs the amd64 installer.
+                if( Environment.Is64BitOperatingSystem )
+                    installerPath = exeFolder + @"\dpinst-amd64.exe";
+                else
+                    installerPath = exeFolder + @"\dpinst-x86.exe";
 
-                if (File.Exists(processName))
-                    Process.Start(processName, parameter).WaitForExit();
+                if (File.Exists(installerPath))
+                    Process.Start(installerPath, arguments).WaitForExit();
                 else
                     MessageBox.Show("Automatic installation of USB driver aborted.\rPlease visit http://www.ftdichip.com/Drivers/VCP.htm and make sure the latest virtual COM port ( VCP ) driver is installed.");
             }
