@@ -12,7 +12,7 @@ namespace WBAPI
 	{
 		//standard API
 		///<summary>
-		///	Initializes API for tracing and simulataion
+		///	Initializes API for tracing and simulation
 		///</summary>
 		bool Initialize(bool withTrace, bool simulate);
 		///<summary>
@@ -100,7 +100,7 @@ namespace WBAPI
 	[Guid("AF762C08-FA20-447e-BA30-2F3DDA4AD479")]
 	public class WelroNiaAPI : IWelroNiaAPI, IDisposable
 	{
-		#region IDispose Members
+		#region IDisposable Members
 
 		public void Dispose()
 		{
@@ -145,7 +145,7 @@ namespace WBAPI
 			// The flags above are stored first, so the new instance is created with the requested
 			// trace setting.
 			Init_WelroNia();
-			return !(WB == null);
+			return WB != null;
 		}
 
 		public bool Terminate()
@@ -192,7 +192,7 @@ namespace WBAPI
 			Init_WelroNia();
 			if (WB != null)
 			{
-				return WB.SelectPorts(StringToArrayList(ports));
+				return WB.SelectPorts(StringToList(ports));
 			}
 			return false;
 
@@ -216,9 +216,9 @@ namespace WBAPI
 			{
 				// The bus call takes the config-change flag as an int, 1 for true and 0 for false.
 				if (configChange)
-					return DeviceToString(WB.ListDevices(StringToArrayList(filter), listAll, 1, extendedFormat));
+					return DeviceToString(WB.ListDevices(StringToList(filter), listAll, 1, extendedFormat));
 				else
-					return DeviceToString(WB.ListDevices(StringToArrayList(filter), listAll, 0, extendedFormat));
+					return DeviceToString(WB.ListDevices(StringToList(filter), listAll, 0, extendedFormat));
 			}
 			return DeviceToString(new List<string>(0));
 
@@ -233,7 +233,7 @@ namespace WBAPI
 			Init_WelroNia();
 			if (WB != null)
 			{
-				return WB.SelectDevices(StringToArrayList(deviceNames));
+				return WB.SelectDevices(StringToList(deviceNames));
 			}
 			return false;
 		}
@@ -268,7 +268,7 @@ namespace WBAPI
 				// The interface takes milliseconds; multiplying by 10000L turns them into
 				// 100-nanosecond ticks, so 50 ms becomes 500000. The long literal keeps large
 				// millisecond values from overflowing int arithmetic.
-				return WB.StartSampling(StringToArrayList(valueNames), samplingTime * 10000L, memoryTime * 10000L);
+				return WB.StartSampling(StringToList(valueNames), samplingTime * 10000L, memoryTime * 10000L);
 			}
 			return false;
 		}
@@ -290,7 +290,7 @@ namespace WBAPI
 			{
 				// timeSpan arrives in milliseconds and is passed on as ticks (x 10000L); t1 and t2
 				// are forwarded unchanged.
-				List<WelroNiaValue> arrResults = WB.ReadSampledDisplayAngle(StringToArrayList(deviceNames), t1, t2, timeSpan * 10000L);
+				List<WelroNiaValue> arrResults = WB.ReadSampledDisplayAngle(StringToList(deviceNames), t1, t2, timeSpan * 10000L);
 				return ValuesToString(arrResults);
 			}
 			return ValuesToString(new List<WelroNiaValue>(0));
@@ -309,7 +309,7 @@ namespace WBAPI
 			Init_WelroNia();
 			if (WB != null)
 			{
-				List<WelroNiaValue> arrResults = WB.ReadAbsZeroAngle(StringToArrayList(deviceNames));
+				List<WelroNiaValue> arrResults = WB.ReadAbsZeroAngle(StringToList(deviceNames));
 				return ValuesToString(arrResults);
 			}
 			return ValuesToString(new List<WelroNiaValue>(0));
@@ -361,13 +361,13 @@ namespace WBAPI
 			{
 				bld.Append(input.Count.ToString());
 				bld.Append("$");
-				foreach (Object result in input)
+				foreach (WelroNiaValue result in input)
 				{
-					// Elements that are not WelroNiaValue are left out, while the leading count still
-					// reflects the full list size.
-					if (result is WelroNiaValue)
+					// Null elements are left out, while the leading count still reflects the full
+					// list size.
+					if (result != null)
 					{
-						bld.Append(((WelroNiaValue)result).ToString());
+						bld.Append(result.ToString());
 						bld.Append("$");
 					}
 				}
@@ -382,26 +382,25 @@ namespace WBAPI
 		private List<WelroNiaValue> StringToValues(string input)
 		{
 			char[] delim = { '$' };
-			char[] delim1 = { ':' };
-			string[] boutput = input.Split(delim);
+			char[] nameValueDelim = { ':' };
+			string[] fields = input.Split(delim);
 			// The first field is the element count; only that many fields are read, so trailing
 			// fields past the count are ignored. A count larger than the number of fields present
 			// throws when indexing past the end.
-			int vector = Convert.ToInt32(boutput.GetValue(0).ToString());
-			List<WelroNiaValue> arrayList = new List<WelroNiaValue>(vector);
-			for (int i = 0; i < vector; i++)
+			int count = Convert.ToInt32(fields[0]);
+			List<WelroNiaValue> values = new List<WelroNiaValue>(count);
+			for (int i = 0; i < count; i++)
 			{
-				string element = boutput.GetValue(i + 1).ToString();
-				string[] strvalue = element.Split(delim1);
-				if (strvalue.Length == 2)
+				string[] nameAndValue = fields[i + 1].Split(nameValueDelim);
+				if (nameAndValue.Length == 2)
 				{
 					WelroNiaValue val = new WelroNiaValue();
-					val.cDeviceName = strvalue[0];
-					val.nValue = Convert.ToDouble(strvalue[1]);
-					arrayList.Add(val);
+					val.cDeviceName = nameAndValue[0];
+					val.nValue = Convert.ToDouble(nameAndValue[1]);
+					values.Add(val);
 				}
 			}
-			return arrayList;
+			return values;
 		}
 
 		private string DeviceToString(List<string> input)
@@ -427,25 +426,24 @@ namespace WBAPI
 		///<summary>
 		///	Converts a '$' delimited string, led by the element count, to a list
 		///</summary>
-		private List<string> StringToArrayList(string input)
+		private List<string> StringToList(string input)
 		{
 			// An empty string yields an empty list without parsing a count. A null input throws
 			// here.
 			if (input.Length > 0)
 			{
 				char[] delim = { '$' };
-				string[] boutput = input.Split(delim);
+				string[] fields = input.Split(delim);
 				// Input is "count$e1$e2$...", the same shape the ArrayToString family produces,
 				// e.g. "2$A$B$" gives [A, B]; the trailing empty field after the last '$' is never
 				// read because only count elements are taken.
-				int vector = Convert.ToInt32(boutput.GetValue(0).ToString());
-				List<string> arrayList = new List<string>(vector);
-				for (int i = 0; i < vector; i++)
+				int count = Convert.ToInt32(fields[0]);
+				List<string> list = new List<string>(count);
+				for (int i = 0; i < count; i++)
 				{
-					string element = boutput.GetValue(i + 1).ToString();
-					arrayList.Add(element);
+					list.Add(fields[i + 1]);
 				}
-				return arrayList;
+				return list;
 			}
 			return new List<string>();
 		}
