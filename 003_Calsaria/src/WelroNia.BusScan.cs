@@ -21,7 +21,7 @@ namespace Calsaria
 	{
 
 // -------------------------------------------------------------------------------
-// Method:  ConfictingRS485AddresOfDeviceInDevices
+// Method:  ConflictingRS485AddressOfDeviceInDevices
 /// <summary>
 /// Test if WelroNia.WelroNiaDevice has a conflicting RS485 address 
 /// </summary>
@@ -30,7 +30,7 @@ namespace Calsaria
 /// <param name="aDevices">List of devices to check against.</param>
 // -------------------------------------------------------------------------------
         bool  
-            ConfictingRS485AddresOfDeviceInDevices(    WelroNiaDevice           cDevice
+            ConflictingRS485AddressOfDeviceInDevices(    WelroNiaDevice           cDevice
                                                   ,    List<WelroNiaDevice>     aDevices)
         {
             // Only addresses 1 to 254 count as valid; 0, 255 and anything outside that range are
@@ -65,7 +65,7 @@ namespace Calsaria
         }
 
 // -------------------------------------------------------------------------------
-// Method:  AsssignNextFreeRS485AddressToDeviceInDevices
+// Method:  AssignNextFreeRS485AddressToDeviceInDevices
 /// <summary>
 /// Assign the next free RS485 address, starting at 100, to WelroNia.WelroNiaDevice
 /// </summary>
@@ -73,7 +73,7 @@ namespace Calsaria
 /// <param name="aDevices">List of devices to check against.</param>
 // -------------------------------------------------------------------------------
         void  
-            AsssignNextFreeRS485AddressToDeviceInDevices(    WelroNiaDevice           cDevice
+            AssignNextFreeRS485AddressToDeviceInDevices(    WelroNiaDevice           cDevice
                                                         ,    List<WelroNiaDevice>     aDevices)
         {
             int nFreeRS485Address;
@@ -137,9 +137,9 @@ namespace Calsaria
             WelroNiaDevice cAdditionalDevice;
             WelroNiaDevice cBusInterfaceDevice;
             int nAddress;
-            bool fAressesHasBeenFound;
+            bool fAddressHasBeenFound;
             int nFreeAddress;
-            int nMultiDevicesAdress;
+            int nMultiDevicesAddress;
             int nCriticalDelay;
 
             if (!cPort.IsOpen())
@@ -199,18 +199,18 @@ namespace Calsaria
             }
 
             // Fiding Singles in MoreThanOne adresses
-            fAressesHasBeenFound = false;
+            fAddressHasBeenFound = false;
             nAddress = cPort.nSearchMinAddress;
             while (nAddress <= cPort.nSearchMaxAddress)
             {
                 if (eAddressScanState[nAddress] == WelroNiaAddressScanState.SingleDeviceAssumed)
                 {
-                    fAressesHasBeenFound = true;
+                    fAddressHasBeenFound = true;
                     break;
                 }
                 if (eAddressScanState[nAddress] == WelroNiaAddressScanState.MultipleDevicesAssumed)
                 {
-                    fAressesHasBeenFound = true;
+                    fAddressHasBeenFound = true;
                     break;
                 }
                 nAddress++;
@@ -221,23 +221,23 @@ namespace Calsaria
             while (true)
             {
                 // several passed with validating and splitting
-                fAressesHasBeenFound = true;
+                fAddressHasBeenFound = true;
                 nAddress = cPort.nSearchMinAddress;
                 while (nAddress <= cPort.nSearchMaxAddress)
                 {
                     if (eAddressScanState[nAddress] == WelroNiaAddressScanState.SingleDeviceAssumed)
                     {
-                        fAressesHasBeenFound = false;
+                        fAddressHasBeenFound = false;
                         break;
                     }
                     if (eAddressScanState[nAddress] == WelroNiaAddressScanState.MultipleDevicesAssumed)
                     {
-                        fAressesHasBeenFound = false;
+                        fAddressHasBeenFound = false;
                         break;
                     }
                     nAddress++;
                 }
-                if (fAressesHasBeenFound==true)
+                if (fAddressHasBeenFound==true)
                 {
                     break;
                 }
@@ -245,18 +245,18 @@ namespace Calsaria
                 // handles the first address still assumed to hold a single device.
                 while (true)
                 {
-                    fAressesHasBeenFound = false;
+                    fAddressHasBeenFound = false;
                     nAddress = cPort.nSearchMinAddress;
                     while (nAddress <= cPort.nSearchMaxAddress)
                     {
                         if (eAddressScanState[nAddress] == WelroNiaAddressScanState.SingleDeviceAssumed)
                         {
-                            fAressesHasBeenFound = true;
+                            fAddressHasBeenFound = true;
                             break;
                         }
                         nAddress++;
                     }
-                    if (fAressesHasBeenFound==false)
+                    if (fAddressHasBeenFound==false)
                     {
                         break;
                     }
@@ -432,20 +432,20 @@ namespace Calsaria
                         }
                         // The second target must differ from both the shared address and the first
                         // target, so two free addresses are needed for a split.
-                        nMultiDevicesAdress = cPort.nSearchMinAddress;
-                        while (nMultiDevicesAdress <= cPort.nSearchMaxAddress)
+                        nMultiDevicesAddress = cPort.nSearchMinAddress;
+                        while (nMultiDevicesAddress <= cPort.nSearchMaxAddress)
                         {
-                            if (nMultiDevicesAdress != nAddress)
+                            if (nMultiDevicesAddress != nAddress)
                             {
-                                if (nMultiDevicesAdress != nFreeAddress)
+                                if (nMultiDevicesAddress != nFreeAddress)
                                 {
-                                    if (eAddressScanState[nMultiDevicesAdress] == WelroNiaAddressScanState.Free)
+                                    if (eAddressScanState[nMultiDevicesAddress] == WelroNiaAddressScanState.Free)
                                     {
                                         break;
                                     }
                                 }
                             }
-                            nMultiDevicesAdress++;
+                            nMultiDevicesAddress++;
                         }
 
                         // The split delay is kept between 6 and 17; once a step pushes it to 5 or
@@ -456,23 +456,23 @@ namespace Calsaria
                         }
                         // The devices sharing nAddress are told to move to two addresses that were
                         // free in the scan table, using the current delay.
-                        LEGACY_SplitLegacyDevice(nAddress, nFreeAddress,  nCriticalDelay, nMultiDevicesAdress, fDisableAddressResolution, cPort);
+                        LEGACY_SplitLegacyDevice(nAddress, nFreeAddress,  nCriticalDelay, nMultiDevicesAddress, fDisableAddressResolution, cPort);
                         eAddressChangeState[nFreeAddress] = WelroNiaAddressChangeState.AddressHasBeenChanged;
-                        eAddressChangeState[nMultiDevicesAdress] = WelroNiaAddressChangeState.AddressHasBeenChanged;
+                        eAddressChangeState[nMultiDevicesAddress] = WelroNiaAddressChangeState.AddressHasBeenChanged;
 
                         // test if succeeded and increase or decrease delay in consequece
                         LEGACY_CheckLegacyDevice(nAddress, fDisableAddressResolution, cPort);
                         LEGACY_CheckLegacyDevice(nFreeAddress, fDisableAddressResolution, cPort);
-                        LEGACY_CheckLegacyDevice(nMultiDevicesAdress, fDisableAddressResolution, cPort);
+                        LEGACY_CheckLegacyDevice(nMultiDevicesAddress, fDisableAddressResolution, cPort);
 
                         // Only the free target answered, so the delay is raised for the next
                         // split; if only the second target answered, it is lowered. If both or
                         // neither answered, the delay stays as it is.
-                        if ((eAddressScanState[nFreeAddress] != WelroNiaAddressScanState.Free) && (eAddressScanState[nMultiDevicesAdress] == WelroNiaAddressScanState.Free))
+                        if ((eAddressScanState[nFreeAddress] != WelroNiaAddressScanState.Free) && (eAddressScanState[nMultiDevicesAddress] == WelroNiaAddressScanState.Free))
                         {
                             nCriticalDelay++;
                         }
-                        else if ((eAddressScanState[nFreeAddress] == WelroNiaAddressScanState.Free) && (eAddressScanState[nMultiDevicesAdress] != WelroNiaAddressScanState.Free))
+                        else if ((eAddressScanState[nFreeAddress] == WelroNiaAddressScanState.Free) && (eAddressScanState[nMultiDevicesAddress] != WelroNiaAddressScanState.Free))
                         {
                             nCriticalDelay--;
                         }

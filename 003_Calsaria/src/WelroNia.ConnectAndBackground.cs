@@ -694,7 +694,7 @@ namespace Calsaria
       return (true);
     }
 
-    private void LimitValuesToSamlingMemoryTimeSpan()
+    private void LimitValuesToSamplingMemoryTimeSpan()
     {
       // Drops each series' values older than now minus nSamplingMemoryTimeSpan. Each series is
       // null-checked on its own, so a missing one does not stop the others.
@@ -789,7 +789,7 @@ namespace Calsaria
       if ((!this.fOpenSampling) && (this.fSampling))
       {
         int i;
-        bool[] aSamplingPortBasedDeviceIndexsAreDone;
+        bool[] aSamplingPortBasedDeviceIndexesAreDone;
         bool fRepeat;
         int j;
         WelroNiaPort cPort;
@@ -812,21 +812,21 @@ namespace Calsaria
             {
               nWatchPeriod = nNowDateTime + 3000000L;
             }
-            aSamplingPortBasedDeviceIndexsAreDone = new bool[this.aSelectedDevices.Count];
+            aSamplingPortBasedDeviceIndexesAreDone = new bool[this.aSelectedDevices.Count];
             for (i = 0; i < this.aSelectedDevices.Count; i++)
             {
               if (this.aSelectedDevices[i].cSensorsEntry.cSerialNr == null)
               {
-                aSamplingPortBasedDeviceIndexsAreDone[i] = true;
+                aSamplingPortBasedDeviceIndexesAreDone[i] = true;
               }
               else
               {
-                aSamplingPortBasedDeviceIndexsAreDone[i] = false;
+                aSamplingPortBasedDeviceIndexesAreDone[i] = false;
               }
             }
             for (i = 0; i < this.aSelectedDevices.Count; i++)
             {
-              if (!aSamplingPortBasedDeviceIndexsAreDone[i])
+              if (!aSamplingPortBasedDeviceIndexesAreDone[i])
               {
                 cPort = this.aSelectedDevices[i].cPort;
                 aSamplingDevices = new List<WelroNiaDevice>();
@@ -837,7 +837,7 @@ namespace Calsaria
                   if (object.ReferenceEquals(this.aSelectedDevices[j].cPort, cPort) && this.aSelectedDevices[j].fReadyForSampling)
                   {
                     aSamplingDevices.Add(this.aSelectedDevices[j]);
-                    aSamplingPortBasedDeviceIndexsAreDone[j] = true;
+                    aSamplingPortBasedDeviceIndexesAreDone[j] = true;
                   }
                 }
                 // Rounds keep being enqueued while at least one request was queued in the last
@@ -897,16 +897,16 @@ namespace Calsaria
     private long DequeueMessages()
     {
       int i;
-      bool[] aSamplingPortBasedDeviceIndexsAreDone = new bool[this.aSelectedDevices.Count];
+      bool[] aSamplingPortBasedDeviceIndexesAreDone = new bool[this.aSelectedDevices.Count];
       for (i = 0; i < this.aSelectedDevices.Count; i++)
       {
         if (this.aSelectedDevices[i].cSensorsEntry.cSerialNr == null)
         {
-          aSamplingPortBasedDeviceIndexsAreDone[i] = true;
+          aSamplingPortBasedDeviceIndexesAreDone[i] = true;
         }
         else
         {
-          aSamplingPortBasedDeviceIndexsAreDone[i] = false;
+          aSamplingPortBasedDeviceIndexesAreDone[i] = false;
         }
       }
       // The start value lies 10 000 000 000 ahead, so the earliest dequeue time of any open port
@@ -914,7 +914,7 @@ namespace Calsaria
       long nDequeueDateTime = WelroNiaTimer.DateTimeNow() + 10000000000L;
       for (i = 0; i < this.aSelectedDevices.Count; i++)
       {
-        if (!aSamplingPortBasedDeviceIndexsAreDone[i])
+        if (!aSamplingPortBasedDeviceIndexesAreDone[i])
         {
           WelroNiaPort cPort = this.aSelectedDevices[i].cPort;
           if (cPort.IsOpen() && (cPort.cSampler != null))
@@ -931,7 +931,7 @@ namespace Calsaria
           {
             if (object.ReferenceEquals(this.aSelectedDevices[j].cPort, cPort))
             {
-              aSamplingPortBasedDeviceIndexsAreDone[j] = true;
+              aSamplingPortBasedDeviceIndexesAreDone[j] = true;
             }
           }
         }

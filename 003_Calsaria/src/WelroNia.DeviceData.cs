@@ -680,7 +680,7 @@ namespace Calsaria
                     if (fTrace)
                     {
                         WelroNiaTrace.TraceString(true, WelroNiaTrace.DateTimeToString(nEnterTime) + " ; "
-                            + "TransferMessage aWelroNiaTranferMsg " + WelroNiaTrace.TranferMsgToString(aWelroNiaTransferMsg) + " ) ; ");
+                            + "TransferMessage aWelroNiaTranferMsg " + WelroNiaTrace.TransferMsgToString(aWelroNiaTransferMsg) + " ) ; ");
                     }
 
                     // ---

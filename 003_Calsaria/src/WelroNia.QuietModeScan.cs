@@ -328,13 +328,13 @@ namespace Calsaria
                 foreach (WelroNiaDevice oDevice in aScanList)
                 {
                     cDevice = oDevice;
-                    if (ConfictingRS485AddresOfDeviceInDevices(cDevice, aScanList))
+                    if (ConflictingRS485AddressOfDeviceInDevices(cDevice, aScanList))
                     {
                         // At most 23 address attempts are made for each clashing device. The loop
                         // stops early once the device reports back the address it was just given.
                         for (int nIndex = 1; nIndex < 24; nIndex++)
                         {
-                            AsssignNextFreeRS485AddressToDeviceInDevices(cDevice, aScanList);
+                            AssignNextFreeRS485AddressToDeviceInDevices(cDevice, aScanList);
                             // The new address is written using 0xFF as the second argument, with a
                             // full round trip allowed for the answer.
                             cSampler.WriteDeviceAddress(WelroNiaSampler.aDevices(cDevice), 0xFF, cPort.OneMessageRoundtripTime(), cPort.OneMessageRoundtripTime());

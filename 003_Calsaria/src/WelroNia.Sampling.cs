@@ -256,7 +256,7 @@ namespace Calsaria
                       aDisplayAngle = new WelroNiaValues();     // Basisliste des Rückgabewertes
                       // Stored values older than the memory span are trimmed first, so this read
                       // never returns samples the memory span has expired.
-                      LimitValuesToSamlingMemoryTimeSpan();
+                      LimitValuesToSamplingMemoryTimeSpan();
                       // A span of 0 is passed on as the negated selected span. For example, a
                       // selected span of 100 ms becomes -100. Any other value below the minimum,
                       // negative values included, becomes the positive selected span, so -50
@@ -340,7 +340,7 @@ namespace Calsaria
                       aDisplayAngle = new WelroNiaValues(); // Basisliste des Rückgabewertes
                       // Trimming to the memory span comes before the read, as in the index
                       // overload.
-                      LimitValuesToSamlingMemoryTimeSpan();
+                      LimitValuesToSamplingMemoryTimeSpan();
                       // Same span mapping as the index overload: 0 becomes the negated selected
                       // span, and other values below the minimum become the positive selected
                       // span.
@@ -471,7 +471,7 @@ namespace Calsaria
                       aValues = new WelroNiaValues();    // Basisliste des Rückgabewertes
                       // Expired values are trimmed before the temperature read, so the memory span
                       // applies to every read kind.
-                      LimitValuesToSamlingMemoryTimeSpan();
+                      LimitValuesToSamplingMemoryTimeSpan();
                       // 0 becomes the negated selected span, for example 100 ms becomes -100.
                       // Values below the minimum become the positive selected span.
                       if (nTimeSpan == 0)
@@ -546,7 +546,7 @@ namespace Calsaria
                       aValues = new WelroNiaValues();    // Basisliste des Rückgabewertes
                       // The names overload trims the stored values the same way before reading
                       // temperatures.
-                      LimitValuesToSamlingMemoryTimeSpan();
+                      LimitValuesToSamplingMemoryTimeSpan();
                       // Same mapping as the index overload: 0 becomes the negated span, and other
                       // values below the minimum become the positive span.
                       if (nTimeSpan == 0)
@@ -628,7 +628,7 @@ namespace Calsaria
                       aRawCalibRecord = new WelroNiaRawCalibRecords();   // Basisliste des Rückgabewertes
                       // The calibration records are trimmed to the memory span before reading,
                       // like the other read kinds.
-                      LimitValuesToSamlingMemoryTimeSpan();
+                      LimitValuesToSamplingMemoryTimeSpan();
                       // Here 0 becomes the positive selected span, for example 100 ms stays +100,
                       // whereas the display-angle and temperature readers pass -100 for the same
                       // input.

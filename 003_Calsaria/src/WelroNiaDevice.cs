@@ -54,7 +54,7 @@ namespace Calsaria
 
 		public double nSynchronousTimeSpanEncountered;
 
-		public long nAproxDeviceTimeSpan;
+		public long nApproxDeviceTimeSpan;
 
 		public WelroNiaSampledValues cSampledDisplayAngles;
 

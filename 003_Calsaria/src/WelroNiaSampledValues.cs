@@ -16,13 +16,13 @@ namespace Calsaria {
         /// Resets the per-device timing state before sampling and chooses how the time window of
         /// each value is found. Only some types with a non-Levelmeter2000 port are treated as
         /// synchronous and matched by sequence number. All other types get a window of
-        /// nAproxDeviceTimeSpan ending at receipt time.
+        /// nApproxDeviceTimeSpan ending at receipt time.
         /// </summary>
         internal void InitValueProcessing(WelroNiaDevice cDevice)
         {
             nStartDateTime = cDevice.nSynchronousDateTimeStart;
             nLastDateTime2 = cDevice.nSynchronousDateTimeStart;
-            cDevice.nAproxDeviceTimeSpan = cDevice.nSynchronousTimeSpanApplied;
+            cDevice.nApproxDeviceTimeSpan = cDevice.nSynchronousTimeSpanApplied;
             cDevice.fSynchronousDevice = false;
             nLastSeqNr = -1;
 
@@ -56,17 +56,17 @@ namespace Calsaria {
 
                   // Response spans are in the units of WelroNiaTimer.DateTimeNow. This group shares
                   // one fixed span, and ClinoPlus below uses 50 times 220000, which is 11000000.
-                  cDevice.nAproxDeviceTimeSpan = 3333333L;
+                  cDevice.nApproxDeviceTimeSpan = 3333333L;
                   break;
 
              case WelroNiaDeviceType.ClinoPlus:
 
-                  cDevice.nAproxDeviceTimeSpan = 50*220000L;
+                  cDevice.nApproxDeviceTimeSpan = 50*220000L;
                   break;
 
              case WelroNiaDeviceType.MinilevelNT:
 
-                  cDevice.nAproxDeviceTimeSpan = 6666666L;
+                  cDevice.nApproxDeviceTimeSpan = 6666666L;
                   break;
 
              case WelroNiaDeviceType.ZeroPlus:
@@ -74,7 +74,7 @@ namespace Calsaria {
              case WelroNiaDeviceType.Cube_AxisY:
              case WelroNiaDeviceType.Cube_AxisZ:
 
-                  cDevice.nAproxDeviceTimeSpan = cDevice.nSynchronousTimeSpanApplied;
+                  cDevice.nApproxDeviceTimeSpan = cDevice.nSynchronousTimeSpanApplied;
 
                   // On a Levelmeter2000 port these types keep the estimated window and are not
                   // synchronised by sequence number.
@@ -89,18 +89,18 @@ namespace Calsaria {
              case WelroNiaDeviceType.Zeromatic22_AxisX:
              case WelroNiaDeviceType.Zeromatic22_AxisY:
 
-                  cDevice.nAproxDeviceTimeSpan = cDevice.nSynchronousTimeSpanApplied;
+                  cDevice.nApproxDeviceTimeSpan = cDevice.nSynchronousTimeSpanApplied;
                   break;
 
              case WelroNiaDeviceType.LevelAdaptor_Single:
              case WelroNiaDeviceType.LevelAdaptor_Differential:
 
-                  cDevice.nAproxDeviceTimeSpan = 666666L;
+                  cDevice.nApproxDeviceTimeSpan = 666666L;
                   break;
 
              case WelroNiaDeviceType.VirtualDevice_Minus:
 
-                  cDevice.nAproxDeviceTimeSpan = cDevice.nSynchronousTimeSpanApplied;
+                  cDevice.nApproxDeviceTimeSpan = cDevice.nSynchronousTimeSpanApplied;
                   break;
 
              default:
@@ -112,15 +112,15 @@ namespace Calsaria {
                   // WelroNiaDeviceType.BlueUSBAdaptor2:
                   // WelroNiaDeviceType.ResistorToRS485Adaptor:
 
-                  cDevice.nAproxDeviceTimeSpan = cDevice.nSynchronousTimeSpanApplied;
+                  cDevice.nApproxDeviceTimeSpan = cDevice.nSynchronousTimeSpanApplied;
                   break;
             }
         }
 
         internal void ProcessValue( Int64 nExecDateTime, WelroNiaDevice cDevice, WelroNiaValue cWelroNiaValue )
         {
-            Int64 nAproxDateTime1;
-            Int64 nAproxDateTime2;
+            Int64 nApproxDateTime1;
+            Int64 nApproxDateTime2;
             Int64 nCalcDateTime1;
             Int64 nCalcDateTime2;
 
@@ -239,10 +239,10 @@ namespace Calsaria {
                  // Non-synchronous devices have no slot: the window is placed to end at the
                  // current time and to reach back by the typical response time set in
                  // InitValueProcessing.
-                 nAproxDateTime1 = WelroNiaTimer.DateTimeNow();
-                 nAproxDateTime2 = nAproxDateTime1 - cDevice.nAproxDeviceTimeSpan;
-                 nCalcDateTime1 = nAproxDateTime1;
-                 nCalcDateTime2 = nAproxDateTime2;
+                 nApproxDateTime1 = WelroNiaTimer.DateTimeNow();
+                 nApproxDateTime2 = nApproxDateTime1 - cDevice.nApproxDeviceTimeSpan;
+                 nCalcDateTime1 = nApproxDateTime1;
+                 nCalcDateTime2 = nApproxDateTime2;
                  cWelroNiaValue.nDateTime1 = nCalcDateTime2;
                  cWelroNiaValue.nDateTime2 = nCalcDateTime1;
 

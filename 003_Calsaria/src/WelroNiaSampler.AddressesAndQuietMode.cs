@@ -436,7 +436,7 @@ namespace Calsaria
 		public
 		bool
 		SplitDeviceAddress	(System.Collections.Generic.List<WelroNiaDevice> aDevices,
-							 int nFistRS485Address, int nCriticalDelay, int nSecondRS485Address,
+							 int nFirstRS485Address, int nCriticalDelay, int nSecondRS485Address,
 							 long nCycleExecTimeSpan, long nTotalExecTimeSpan)
 		{
 			long			nCycleExecTime, nTotalExecTime;
@@ -475,7 +475,7 @@ namespace Calsaria
 					for (nPendingIndex = 0; nPendingIndex < 1; nPendingIndex++)
 					{
 						SplitDeviceAddress_Command(nPendingIndex, nDevicesIndex, aDevices, 
-												   nFistRS485Address, nCriticalDelay, nSecondRS485Address, 
+												   nFirstRS485Address, nCriticalDelay, nSecondRS485Address, 
 												   SplitDeviceAddress_Response);
 					}
 				}
@@ -506,7 +506,7 @@ namespace Calsaria
 		void
 		SplitDeviceAddress_Command	(int nPendingIndex, int nDevicesIndex, 
 									 System.Collections.Generic.List<WelroNiaDevice> aDevices, 
-									 int nFistRS485Address, int nCriticalDelay, int nSecondRS485Address, ProcessResponse_ pResponseProc)
+									 int nFirstRS485Address, int nCriticalDelay, int nSecondRS485Address, ProcessResponse_ pResponseProc)
 		{
 			WelroNiaDevice	cWelroNiaDevice;
 
@@ -533,7 +533,7 @@ namespace Calsaria
 								SendCommand(nPendingIndex,  nDevicesIndex,
 											aDevices, pResponseProc, null, (nPendingIndex == 0),
 											12,
-											(nSecondRS485Address<<24)+(nCriticalDelay<<20)+nFistRS485Address,
+											(nSecondRS485Address<<24)+(nCriticalDelay<<20)+nFirstRS485Address,
 											0, null);
 								break;
 

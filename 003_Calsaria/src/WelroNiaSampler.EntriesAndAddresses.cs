@@ -500,7 +500,7 @@ namespace Calsaria
         // WriteDeviceAddress ----------------------------------------------------------------------
         //
 
-        public void WriteDeviceAddress_Command(int nPendingIndex, List<WelroNiaDevice> aDevices, int nAncorRS485Address, ProcessResponse_ pResponseProc)
+        public void WriteDeviceAddress_Command(int nPendingIndex, List<WelroNiaDevice> aDevices, int nAnchorRS485Address, ProcessResponse_ pResponseProc)
         {
             for (int nDevicesIndex = 0; nDevicesIndex < aDevices.Count; nDevicesIndex++)
             {
@@ -543,7 +543,7 @@ namespace Calsaria
                         // 20-bit serial. For example, address 5 and serial 0x12345 give
                         // 0x05112345. The serial must stay within 20 bits, or it runs into bit 20
                         // and the address.
-                        SendCommandWithRS485Address(nPendingIndex, nDevicesIndex, aDevices, pResponseProc, null, nPendingIndex == 0, nAncorRS485Address, 14,
+                        SendCommandWithRS485Address(nPendingIndex, nDevicesIndex, aDevices, pResponseProc, null, nPendingIndex == 0, nAnchorRS485Address, 14,
                                                     0x00100000 | cDevice.cSensorsEntry.nRS485Address << 24 | cDevice.cSensorsEntry.Get_SerialNr_U20(), 0, null);
                         break;
                     default:

@@ -109,7 +109,7 @@ namespace Calsaria
       /// entry is still to do. The padding flag is set only at pending index 0. Any other device
       /// type is marked done immediately, so it can never block completion.
       /// </summary>
-      public void EreaseGroup_Command( int nPendingIndex, int nDevicesIndex, List<WelroNiaDevice> aDevices, ProcessResponse_ pResponseProc) {       
+      public void EraseGroup_Command( int nPendingIndex, int nDevicesIndex, List<WelroNiaDevice> aDevices, ProcessResponse_ pResponseProc) {       
 
         WelroNiaDevice d = aDevices[nDevicesIndex];
 
@@ -147,7 +147,7 @@ namespace Calsaria
       }
 
       // We are only called on response.
-      public void EreaseGroup_Response( WelroNiaMsg cWelroNiaMsg, int nPendingIndex, int nDevicesIndex) {   
+      public void EraseGroup_Response( WelroNiaMsg cWelroNiaMsg, int nPendingIndex, int nDevicesIndex) {   
         
         if( ToDo( nPendingIndex, nDevicesIndex))
         {
@@ -185,7 +185,7 @@ namespace Calsaria
       }
 
       // Issues Enqueue commands in time stamp mode to multiple devices and dequeues all previous up to latest messages and processes them channel by channel in ascending order of device number
-      public bool EreaseGroup( List<WelroNiaDevice> aDevices, Int64 nCycleExecTimeSpan, Int64 nTotalExecTimeSpan) {
+      public bool EraseGroup( List<WelroNiaDevice> aDevices, Int64 nCycleExecTimeSpan, Int64 nTotalExecTimeSpan) {
 
         if (aDevices.Count > 0) aDevices[0].cPort.ClearQueues(); else return true;
                
@@ -206,7 +206,7 @@ namespace Calsaria
           
           // Send commands
           for (int i = 0; i < aDevices.Count; i++) { 
-            EreaseGroup_Command( 0, i, aDevices, new ProcessResponse_( EreaseGroup_Response));   // Packes  all messages which where not already sent into one command
+            EraseGroup_Command( 0, i, aDevices, new ProcessResponse_( EraseGroup_Response));   // Packes  all messages which where not already sent into one command
           }
 
 

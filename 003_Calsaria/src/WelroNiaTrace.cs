@@ -279,18 +279,18 @@ namespace Calsaria {
 			sb.Append(" ]");
 			return sb.ToString();
 		}
-		public static string EepromDataToString(List<WelroNiaEepromData> aEeepromData) {
+		public static string EepromDataToString(List<WelroNiaEepromData> aEepromData) {
 			StringBuilder sb = new StringBuilder("[ ");
-			if (aEeepromData != null) {
-				sb.Append(WelroNiaTrace.IntegerToString(aEeepromData.Count));
+			if (aEepromData != null) {
+				sb.Append(WelroNiaTrace.IntegerToString(aEepromData.Count));
 			}
 			sb.Append(" ]");
 			return sb.ToString();
 		}
-		public static string TranferMsgToString(List<WelroNiaTransferMsg> aTranferMsg) {
+		public static string TransferMsgToString(List<WelroNiaTransferMsg> aTransferMsg) {
 			StringBuilder sb = new StringBuilder("[ ");
-			if (aTranferMsg != null) {
-				sb.Append(WelroNiaTrace.IntegerToString(aTranferMsg.Count));
+			if (aTransferMsg != null) {
+				sb.Append(WelroNiaTrace.IntegerToString(aTransferMsg.Count));
 			}
 			sb.Append(" ]");
 			return sb.ToString();
