@@ -14,13 +14,11 @@ namespace Calsaria {
             List<string> aDevices;
             List<WelroNiaDevice> aListed;
             bool f0, f1;
-            int n, nn;
-            bool f;
+            int n;
             List<WelroNia> aWelroNia;
             List<Thread> aWelroNiaThread;
             bool fPending;
             WelroNiaDevice cListedDevice;
-            string[] aString;
 
             // convert list of selected interface device names to internale list of message types
             aListMsgTypes = WelroNiaSensorsEntry.InterfaceDeviceNamesToMsgTypes(aInterfaceDeviceNames);
@@ -392,7 +390,6 @@ namespace Calsaria {
             long tSpan;
             bool f = false;
             bool fResult;
-            int n;
             cToConnectDevice.fReadyForSampling = false;
             WelroNiaSampler cSampler;
 

@@ -555,7 +555,6 @@ namespace Calsaria {
 			List<WelroNiaDevice> aPortDevices;
 			WelroNiaDevice cRemoteDevice;
 			WelroNiaDeviceType eDeviceType;
-			WelroNiaDevice cSplitDevice;
 			WelroNiaSampler cSampler;
 			Int64 nInitialTime;
 

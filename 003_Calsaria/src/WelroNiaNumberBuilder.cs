@@ -23,7 +23,7 @@ namespace Calsaria {
 		long nOldTIME_2;
 		long nOldTIME_3;
 		public WelroNiaNumberBuilder() {
-			uNewUNION32.nF32 = (float)0;
+			uNewUNION32.nF32 = 0;
 			fNewU8_0 = false;
 			fNewU8_1 = false;
 			fNewU8_2 = false;
@@ -81,13 +81,13 @@ namespace Calsaria {
 					// being built.
 					return uOldUNION32.nF32;
 				} else {
-					return (double)0;
+					return 0;
 				}
 			} else {
 				if (SingleBuilt(fCheckIntegrity)) {
 					return uNewUNION32.nF32;
 				} else {
-					return (double)0;
+					return 0;
 				}
 			}
 		}
@@ -153,7 +153,7 @@ namespace Calsaria {
 				fNewU8_1) {
 				return uNewUNION32.nU16;
 			} else {
-				return (ushort)0;
+				return 0;
 			}
 		}
 
@@ -177,7 +177,7 @@ namespace Calsaria {
 				fNewU8_2 = true;
 				// Only the low nibble of the third byte is kept, giving at most 20 bits, e.g.
 				// bytes 0xFF, 0xFF, 0xAB give 0x0BFFFF.
-				uNewUNION32.nU8_2 = (byte)(nByte & (byte)0x0F);
+				uNewUNION32.nU8_2 = (byte)(nByte & 0x0F);
 			}
 
 			if (fNewU8_0 &&
@@ -188,18 +188,18 @@ namespace Calsaria {
 				uNewUNION32.nU8_3 = 0;
 				return uNewUNION32.nU32;
 			} else {
-				return (uint)0;
+				return 0;
 			}
 		}
 		public byte GetByte(int nIndex) {
 			if (nIndex == 0) {
-				return (byte)uNewUNION32.nU8_0;
+				return uNewUNION32.nU8_0;
 			} else if (nIndex == 1) {
-				return (byte)uNewUNION32.nU8_1;
+				return uNewUNION32.nU8_1;
 			} else if (nIndex == 2) {
-				return (byte)uNewUNION32.nU8_2;
+				return uNewUNION32.nU8_2;
 			} else if (nIndex == 3) {
-				return (byte)uNewUNION32.nU8_3;
+				return uNewUNION32.nU8_3;
 			} else {
 				return 0;
 			}
@@ -211,7 +211,7 @@ namespace Calsaria {
 			WelroNiaUNION32 sUnion = new WelroNiaUNION32();
 			if (aByte != null) {
 				if (aByte.Length == 4) {
-					sUnion.nF32 = (float)0;
+					sUnion.nF32 = 0;
 					sUnion.nU8_0 = aByte[0];
 					sUnion.nU8_1 = aByte[1];
 					sUnion.nU8_2 = aByte[2];
@@ -226,7 +226,7 @@ namespace Calsaria {
 			WelroNiaUNION32 sUnion = new WelroNiaUNION32();
 			if (aByte != null) {
 				if (aByte.Length == 4) {
-					sUnion.nF32 = (float)0;
+					sUnion.nF32 = 0;
 					sUnion.nU8_0 = aByte[0];
 					sUnion.nU8_1 = aByte[1];
 					sUnion.nU8_2 = aByte[2];
@@ -240,10 +240,10 @@ namespace Calsaria {
 
 		public static byte[] SingleSeenAsFourBytes(float nValue) {
 			WelroNiaUNION32 sUnion = new WelroNiaUNION32();
-			sUnion.nU8_0 = (byte)0;
-			sUnion.nU8_1 = (byte)0;
-			sUnion.nU8_2 = (byte)0;
-			sUnion.nU8_3 = (byte)0;
+			sUnion.nU8_0 = 0;
+			sUnion.nU8_1 = 0;
+			sUnion.nU8_2 = 0;
+			sUnion.nU8_3 = 0;
 			sUnion.nF32 = nValue;
 			byte[] aByte = new byte[4];
 			aByte[0] = sUnion.nU8_0;

@@ -503,7 +503,7 @@ namespace Calsaria
                         // by the pending index. fOperationCompleted becomes true only once
                         // SingleBuilt reports that all four bytes have arrived, so it may stay
                         // false after some replies.
-                        cWelroNiaDevice.nAbsZeroAngle = cWelroNiaDevice.cNumberBuilder.PutByteToSingle((int)nPendingIndex, (byte)(cWelroNiaMsg.nInputData & 0xFF), false);
+                        cWelroNiaDevice.nAbsZeroAngle = cWelroNiaDevice.cNumberBuilder.PutByteToSingle(nPendingIndex, (byte)(cWelroNiaMsg.nInputData & 0xFF), false);
 			            cWelroNiaDevice.fOperationCompleted = cWelroNiaDevice.cNumberBuilder.SingleBuilt(false);
 
                         SetDone(nPendingIndex, nDevicesIndex);
@@ -586,7 +586,7 @@ namespace Calsaria
             {
                 // There are four slots per device, one per byte for byte-read types. Register-read
                 // types close slots 1..3 themselves.
-                OpenPendingList(4, (int)aDevices.Count);
+                OpenPendingList(4, aDevices.Count);
 
                 for (int nDevicesIndex = 0; nDevicesIndex < aDevices.Count; nDevicesIndex++)
                 {
@@ -757,7 +757,7 @@ namespace Calsaria
                     {
                         // The low byte of each reply goes into slot nPendingIndex. Completion is
                         // true only when the builder holds all four bytes.
-                        cWelroNiaDevice.nRelZeroAngle = cWelroNiaDevice.cNumberBuilder.PutByteToSingle((int)nPendingIndex, (byte)(cWelroNiaMsg.nInputData & 0xFF), false);
+                        cWelroNiaDevice.nRelZeroAngle = cWelroNiaDevice.cNumberBuilder.PutByteToSingle(nPendingIndex, (byte)(cWelroNiaMsg.nInputData & 0xFF), false);
                         cWelroNiaDevice.fOperationCompleted = cWelroNiaDevice.cNumberBuilder.SingleBuilt(false);
 
                         SetDone(nPendingIndex, nDevicesIndex);
@@ -831,7 +831,7 @@ namespace Calsaria
             else
             {
 
-                OpenPendingList(4, (int)aDevices.Count);
+                OpenPendingList(4, aDevices.Count);
 
                 for (int nDevicesIndex = 0; nDevicesIndex < aDevices.Count; nDevicesIndex++)
                 {

@@ -698,7 +698,7 @@ namespace Calsaria
               // Each read takes a new pending slot, so several reads can be outstanding per device
               // up to the depth opened for the queue.
               nPendingIndex = NextFreePendingIndex( nDevicesIndex);
-              SendCommand( nPendingIndex, nDevicesIndex, aDevices, new ProcessResponse_(Dequeue_ReadDisplayAngle_Response), null, false, 13, unchecked((int) 0x10000000), 0, null);
+              SendCommand( nPendingIndex, nDevicesIndex, aDevices, new ProcessResponse_(Dequeue_ReadDisplayAngle_Response), null, false, 13, unchecked(0x10000000), 0, null);
               break;            
             case WelroNiaDeviceType.ZeroPlus:
             case WelroNiaDeviceType.Cube_AxisX:

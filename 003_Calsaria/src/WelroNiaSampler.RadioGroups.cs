@@ -302,7 +302,7 @@ namespace Calsaria
                     case WelroNiaDeviceType.BlueMETER_SIGMA:
                         // The full reply word becomes the group ID with no masking, unlike the 28
                         // bits that WriteGroupID_Command sends.
-                        cDevice.nGroupHandling_GroupID = (int)cWelroNiaMsg.nInputData;
+                        cDevice.nGroupHandling_GroupID = cWelroNiaMsg.nInputData;
                         SetDone(nPendingIndex, nDevicesIndex);
                         break;
 
@@ -560,7 +560,7 @@ namespace Calsaria
                     case WelroNiaDeviceType.BlueMETER_SIGMA:
                         // The serial number is 24 bits wide. The upper byte of the reply is
                         // dropped.
-                        cDevice.nGroupHandling_SerialNr24 = (int)(cWelroNiaMsg.nInputData & 0xffffff);
+                        cDevice.nGroupHandling_SerialNr24 = cWelroNiaMsg.nInputData & 0xffffff;
                         SetDone(nPendingIndex, nDevicesIndex);
                         break;
 
@@ -792,7 +792,7 @@ namespace Calsaria
                         // Example: member 2 with serial 0x00BEEF sends 0x7200BEEF, and higher
                         // serial bits are dropped.
                         SendCommand(nPendingIndex, nDevicesIndex, aDevices, pResponseProc, null, (nPendingIndex == 0),
-                            15, ((cDevice.nGroupHandling_Member & 0x0f) << 24) | (int)((cDevice.nGroupHandling_SerialNr24 & 0xffffff)) | 0x70000000, 0, null);
+                            15, ((cDevice.nGroupHandling_Member & 0x0f) << 24) | (cDevice.nGroupHandling_SerialNr24 & 0xffffff) | 0x70000000, 0, null);
                         break;
 
                     default:

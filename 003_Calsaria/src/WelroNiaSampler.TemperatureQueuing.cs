@@ -108,15 +108,15 @@ namespace Calsaria {
 						// Only the low 16 bits are the temperature count; with a reference count
 						// above 32000 the slope is 273 counts per degree, e.g. count 33000,
 						// reference 32727 and reference 20 °C give 273 / 273 + 20 = 21 °C.
-						cWelroNiaValue.nValue = ((double)(cWelroNiaMsg.nInputData & 0xFFFF) -
-						                                     (double)cWelroNiaDevice.nRefTemp20) / 273 +
+						cWelroNiaValue.nValue = ((cWelroNiaMsg.nInputData & 0xFFFF) -
+						                                     cWelroNiaDevice.nRefTemp20) / 273 +
 						                                              cWelroNiaDevice.nRefCelsius20;
 					} else {
 						// Devices with a reference count of 32000 or less use 379 counts per
 						// degree, e.g. count 12000, reference 11621 and reference 20 °C give 21
 						// °C.
-						cWelroNiaValue.nValue = ((double)(cWelroNiaMsg.nInputData & 0xFFFF) -
-						                                     (double)cWelroNiaDevice.nRefTemp20) / 379 +
+						cWelroNiaValue.nValue = ((cWelroNiaMsg.nInputData & 0xFFFF) -
+						                                     cWelroNiaDevice.nRefTemp20) / 379 +
 						                                              cWelroNiaDevice.nRefCelsius20;
 					}
 

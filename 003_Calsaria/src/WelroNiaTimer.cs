@@ -19,7 +19,7 @@ namespace Calsaria {
 		public static long GetTimestamp_1us() {
 			// Converts to double first so that large timestamp counts do not overflow when
 			// multiplied by one million.
-			return (long)((double)Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency * 1000000);
+			return (long)(Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency * 1000000);
 		}
 
 		public static long DateTime_Infinity = 3153284640000000000L;
@@ -41,10 +41,10 @@ namespace Calsaria {
 			if (Environment.OSVersion.Platform == PlatformID.WinCE) {
 				// Calculate a 1 second granularity of "DateTime".
 				// Add the 1/10 sec ... 1/1000 sec determined from "Environment.TickCount" !
-				return ((long)(currentTime.Ticks / 10000000) * 10000000) +
+				return (currentTime.Ticks / 10000000 * 10000000) +
 								((long)(Environment.TickCount & int.MaxValue) % 1000) * 10000;
 			} else {
-				return (long)currentTime.Ticks;
+				return currentTime.Ticks;
 			}
 		}
 		public static long SecondsToTimeSpan(long nSeconds) {
@@ -58,7 +58,7 @@ namespace Calsaria {
 			//
 			// 1 day = 864 000 000 000
 			//
-			return (long)((long)nSeconds * (long)10000000);
+			return nSeconds * 10000000;
 		}
 		/// <summary>
 		/// The parameter holds milliseconds despite its name; 1 ms = 10000 ticks.
@@ -74,7 +74,7 @@ namespace Calsaria {
 			//
 			// 1 day = 864 000 000 000
 			//
-			return (long)((long)nSeconds * (long)10000);
+			return nSeconds * 10000;
 		}
 
 		// Timer Manipulation

@@ -165,7 +165,7 @@ namespace Calsaria {
 				// Carriage return and '#' also end the trace line.
 				sb.Append('\r');
 				sb.Append('\n');
-			} else if (nByte == (byte)0) {
+			} else if (nByte == 0) {
 				sb.Append("*");
 			} else if (nByte == (byte)'#') {
 				sb.Append("#");
@@ -186,7 +186,7 @@ namespace Calsaria {
 				for (int nIndex = 0; nIndex < nSize; nIndex++) {
 					// The top bit is masked off first; bytes that match none of the cases below
 					// are left out of the output.
-					byte nByte = (byte)(lpBytes[nIndex] & (byte)127);
+					byte nByte = (byte)(lpBytes[nIndex] & 127);
 					if (nByte >= (byte)'0' && nByte <= (byte)'9') {
 						sb.Append((char)nByte);
 					} else if (nByte >= (byte)'A' && nByte <= (byte)'F') {
@@ -195,15 +195,15 @@ namespace Calsaria {
 						sb.Append("~");
 					} else if (nByte == (byte)'\r') {
 						sb.Append("#");
-					} else if (nByte == (byte)0x40) { // ~0x40 written as "i"
+					} else if (nByte == 0x40) { // ~0x40 written as "i"
 						sb.Append("i");
-					} else if (nByte == (byte)0x7C) { // ~0x7C written as "a"
+					} else if (nByte == 0x7C) { // ~0x7C written as "a"
 						sb.Append("a");
-					} else if (nByte == (byte)0x78) { // ~0x78 written as "b"
+					} else if (nByte == 0x78) { // ~0x78 written as "b"
 						sb.Append("b");
-					} else if (nByte == (byte)0x70) { // ~0x70 written as "c"
+					} else if (nByte == 0x70) { // ~0x70 written as "c"
 						sb.Append("c");
-					} else if (nByte == (byte)0x60) { // ~0x60 written as "d"
+					} else if (nByte == 0x60) { // ~0x60 written as "d"
 						sb.Append("d");
 					}
 				}
