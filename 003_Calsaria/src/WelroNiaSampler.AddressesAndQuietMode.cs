@@ -272,7 +272,7 @@ namespace Calsaria
 						}
 						// A short sleep keeps the wait loop from using a full CPU core between
 						// reads.
-						System.Threading.Thread.Sleep(2);	//give someone else CPU-Time
+						System.Threading.Thread.Sleep(nSleepValue);	//give someone else CPU-Time
 					}
 				}
 			}
@@ -343,7 +343,7 @@ namespace Calsaria
 					{
 						SendPaddingCommands(aDevices[0]);
 					}
-					System.Threading.Thread.Sleep(2);	//give someone else CPU-Time
+					System.Threading.Thread.Sleep(nSleepValue);	//give someone else CPU-Time
 				}
 			}
 		}
@@ -497,7 +497,7 @@ namespace Calsaria
 					{
 						SendPaddingCommands(aDevices[0]);
 					}
-					System.Threading.Thread.Sleep(2);	//give someone else CPU-Time
+					System.Threading.Thread.Sleep(nSleepValue);	//give someone else CPU-Time
 				}
 			}
 		}
@@ -648,7 +648,7 @@ namespace Calsaria
 					{
 						SendPaddingCommands(aDevices[0]);
 					}
-					System.Threading.Thread.Sleep(2);	//give someone else CPU-Time
+					System.Threading.Thread.Sleep(nSleepValue);	//give someone else CPU-Time
 				}
 			}
 		}
@@ -766,7 +766,7 @@ namespace Calsaria
 					{
 						SendPaddingCommands(aDevices[0]);
 					}
-					System.Threading.Thread.Sleep(2);	//give someone else CPU-Time
+					System.Threading.Thread.Sleep(nSleepValue);	//give someone else CPU-Time
 				}
 			}
 		}
@@ -918,7 +918,7 @@ namespace Calsaria
 					{
 						SendPaddingCommands(aDevices[0]);
 					}
-					System.Threading.Thread.Sleep(2);	//give someone else CPU-Time
+					System.Threading.Thread.Sleep(nSleepValue);	//give someone else CPU-Time
 				}
 			}
 		}
@@ -1077,7 +1077,7 @@ namespace Calsaria
 					{
 						SendPaddingCommands(aDevices[0]);
 					}
-					System.Threading.Thread.Sleep(2);	//give someone else CPU-Time
+					System.Threading.Thread.Sleep(nSleepValue);	//give someone else CPU-Time
 				}
 			}
 		}

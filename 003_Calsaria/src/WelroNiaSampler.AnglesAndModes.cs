@@ -108,7 +108,7 @@ namespace Calsaria
                     }
 
                     // A short sleep keeps the receive poll from spinning.
-                    Thread.Sleep(2);
+                    Thread.Sleep(nSleepValue);
                 }
                 while (true);
             }
@@ -240,7 +240,7 @@ namespace Calsaria
                         SendPaddingCommands(aDevices[0]);
                     }
 
-                    Thread.Sleep(2);
+                    Thread.Sleep(nSleepValue);
                 }
                 while (true);
             }
@@ -383,7 +383,7 @@ namespace Calsaria
                         SendPaddingCommands(aDevices[0]);
                     }
 
-                    Thread.Sleep(2);
+                    Thread.Sleep(nSleepValue);
                 }
                 while (true);
             }
@@ -641,7 +641,7 @@ namespace Calsaria
                             SendPaddingCommands(aDevices[0]);
                         }
 
-                        Thread.Sleep(2); // save CPU resources
+                        Thread.Sleep(nSleepValue); // save CPU resources
                     }
                     while (true);
                 }
@@ -885,7 +885,7 @@ namespace Calsaria
                             SendPaddingCommands(aDevices[0]);
                         }
 
-                        Thread.Sleep(2); // save CPU resources
+                        Thread.Sleep(nSleepValue); // save CPU resources
                     }
                     while (true);
                 }
@@ -1033,7 +1033,7 @@ namespace Calsaria
                         SendPaddingCommands(aDevices[0]);
                     }
                     
-                    Thread.Sleep(2); // save CPU resources
+                    Thread.Sleep(nSleepValue); // save CPU resources
 				}
 				while (true);
 			}
@@ -1177,7 +1177,7 @@ namespace Calsaria
                         SendPaddingCommands(aDevices[0]);
                     }
 
-                    Thread.Sleep(2); // save CPU resources
+                    Thread.Sleep(nSleepValue); // save CPU resources
 				}
 				while (true);
 			}

@@ -44,7 +44,7 @@ namespace Calsaria {
 		  if ( !(nCycleExecTimeSpan==nTotalExecTimeSpan) ) SendPaddingCommands(aDevices[0]);
 		  // The short sleep stops the receive loop from spinning a processor at full load while no
 		  // data has arrived.
-		  Thread.Sleep(2); } } }
+		  Thread.Sleep(nSleepValue); } } }
 	  #endregion WaitForResponseWithTimeout_State_PendingGenerics
 
 
@@ -101,7 +101,7 @@ namespace Calsaria {
 		  if ( WelroNiaTimer.DelayExpiredSince(nCycleExecTimeSpan, nCycleStartTime) ) { break; }
 		  if ( ReceiveAndProcessResponseAndPendingListDone(aDevices[0].cPort) ) return true;
 		  if ( !(nCycleExecTimeSpan==nTotalExecTimeSpan) ) SendPaddingCommands(aDevices[0]);
-		  Thread.Sleep(2); } } }
+		  Thread.Sleep(nSleepValue); } } }
 	  #endregion WaitForResponseWithTimeout_State_PendingGenerics
 
 
@@ -179,7 +179,7 @@ namespace Calsaria {
 		  if ( WelroNiaTimer.DelayExpiredSince(nCycleExecTimeSpan, nCycleStartTime) ) { break; }
 		  if ( ReceiveAndProcessResponseAndPendingListDone(aDevices[0].cPort) ) return true;
 		  if ( !(nCycleExecTimeSpan==nTotalExecTimeSpan) ) SendPaddingCommands(aDevices[0]);
-		  Thread.Sleep(2); } } }
+		  Thread.Sleep(nSleepValue); } } }
 	  #endregion WaitForResponseWithTimeout_State_Generics
 
 
@@ -263,7 +263,7 @@ namespace Calsaria {
 		  if ( WelroNiaTimer.DelayExpiredSince(nCycleExecTimeSpan, nCycleStartTime) ) { break; }
 		  if ( ReceiveAndProcessResponseAndPendingListDone(aDevices[0].cPort) ) return true;
 		  if ( !(nCycleExecTimeSpan==nTotalExecTimeSpan) ) SendPaddingCommands(aDevices[0]);
-		  Thread.Sleep(2); } } }
+		  Thread.Sleep(nSleepValue); } } }
 	  #endregion WaitForResponseWithTimeout_State_Generics
 
 
@@ -346,7 +346,7 @@ namespace Calsaria {
 		  if ( WelroNiaTimer.DelayExpiredSince(nCycleExecTimeSpan, nCycleStartTime) ) { break; }
 		  if ( ReceiveAndProcessResponseAndPendingListDone(aDevices[0].cPort) ) return true;
 		  if ( !(nCycleExecTimeSpan==nTotalExecTimeSpan) ) SendPaddingCommands(aDevices[0]);
-		  Thread.Sleep(2); } } }
+		  Thread.Sleep(nSleepValue); } } }
 	  #endregion WaitForResponseWithTimeout_State_Generics
 
 
@@ -442,7 +442,7 @@ namespace Calsaria {
 		  if ( WelroNiaTimer.DelayExpiredSince(nCycleExecTimeSpan, nCycleStartTime) ) { break; }
 		  if ( ReceiveAndProcessResponseAndPendingListDone(aDevices[0].cPort) ) return true;
 		  if ( !(nCycleExecTimeSpan==nTotalExecTimeSpan) ) SendPaddingCommands(aDevices[0]);
-		  Thread.Sleep(2); } } }
+		  Thread.Sleep(nSleepValue); } } }
 	  #endregion WaitForResponseWithTimeout_State_Generics
 
 
@@ -537,7 +537,7 @@ namespace Calsaria {
 		  if ( WelroNiaTimer.DelayExpiredSince(nCycleExecTimeSpan, nCycleStartTime) ) { break; }
 		  if ( ReceiveAndProcessResponseAndPendingListDone(aDevices[0].cPort) ) return true;
 		  if ( !(nCycleExecTimeSpan==nTotalExecTimeSpan) ) SendPaddingCommands(aDevices[0]);
-		  Thread.Sleep(2); } } }
+		  Thread.Sleep(nSleepValue); } } }
 	  #endregion WaitForResponseWithTimeout_State_Generics
 
 
@@ -613,7 +613,7 @@ namespace Calsaria {
 		  if ( WelroNiaTimer.DelayExpiredSince(nCycleExecTimeSpan, nCycleStartTime) ) { break; }
 		  if ( ReceiveAndProcessResponseAndPendingListDone(aDevices[0].cPort) ) return true;
 		  if ( !(nCycleExecTimeSpan==nTotalExecTimeSpan) ) SendPaddingCommands(aDevices[0]);
-		  Thread.Sleep(2); } } }
+		  Thread.Sleep(nSleepValue); } } }
 	  #endregion WaitForResponseWithTimeout_State_Generics
 
 

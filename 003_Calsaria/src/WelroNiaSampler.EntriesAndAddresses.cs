@@ -90,7 +90,7 @@ namespace Calsaria
                     if (nCycleExecTimeSpan != nTotalExecTimeSpan)
                         SendPaddingCommands(aDevices[0]);
 
-                    Thread.Sleep(2); // 2ms for WelroNia cycle slice.
+                    Thread.Sleep(nSleepValue); // 2ms for WelroNia cycle slice.
                 }
             }
             return true;
@@ -295,7 +295,7 @@ namespace Calsaria
                     if (nCycleExecTimeSpan != nTotalExecTimeSpan)
                         SendPaddingCommands(aDevices[0]);
 
-                    Thread.Sleep(2); // 2ms for WelroNia cycle slice.
+                    Thread.Sleep(nSleepValue); // 2ms for WelroNia cycle slice.
                 }
             }
             return true;
@@ -490,7 +490,7 @@ namespace Calsaria
                     if (nCycleExecTimeSpan != nTotalExecTimeSpan)
                         SendPaddingCommands(aDevices[0]);
 
-                    Thread.Sleep(2); // 2ms for WelroNia cycle slice.
+                    Thread.Sleep(nSleepValue); // 2ms for WelroNia cycle slice.
                 }
             }
             return true;
@@ -626,7 +626,7 @@ namespace Calsaria
                     if (nCycleExecTimeSpan != nTotalExecTimeSpan)
                         SendPaddingCommands(aDevices[0]);
 
-                    Thread.Sleep(2); // 2ms for WelroNia cycle slice.
+                    Thread.Sleep(nSleepValue); // 2ms for WelroNia cycle slice.
                 }
             }
             return true;
@@ -704,7 +704,7 @@ namespace Calsaria
                     if (nCycleExecTimeSpan != nTotalExecTimeSpan)
                         SendPaddingCommands(aDevices[0]);
 
-                    Thread.Sleep(2); // 2ms for WelroNia cycle slice.
+                    Thread.Sleep(nSleepValue); // 2ms for WelroNia cycle slice.
                 }
             }
             return true;
@@ -778,7 +778,7 @@ namespace Calsaria
                     if (nCycleExecTimeSpan != nTotalExecTimeSpan)
                         SendPaddingCommands(aDevices[0]);
 
-                    Thread.Sleep(2); // 2ms for WelroNia cycle slice.
+                    Thread.Sleep(nSleepValue); // 2ms for WelroNia cycle slice.
                 }
             }
             return true;
@@ -889,7 +889,7 @@ namespace Calsaria
                     if (nCycleExecTimeSpan != nTotalExecTimeSpan)
                         SendPaddingCommands(aDevices[0]);
 
-                    Thread.Sleep(2); // 2ms for WelroNia cycle slice.
+                    Thread.Sleep(nSleepValue); // 2ms for WelroNia cycle slice.
                 }
             }
             return true;

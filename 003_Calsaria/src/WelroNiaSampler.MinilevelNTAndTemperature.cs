@@ -225,7 +225,7 @@ namespace Calsaria
 
 						// This short sleep keeps the poll loop from spinning the CPU between
 						// receive attempts.
-						System.Threading.Thread.Sleep(2);
+						System.Threading.Thread.Sleep(nSleepValue);
 					}
 				}
 			}
@@ -320,7 +320,7 @@ namespace Calsaria
 							SendPaddingCommands(aDevices[0]);
 						}
 
-						System.Threading.Thread.Sleep(2);
+						System.Threading.Thread.Sleep(nSleepValue);
 					}
 				}
 			}
@@ -531,7 +531,7 @@ namespace Calsaria
 						SendPaddingCommands(aDevices[0]);
 					}
 
-					System.Threading.Thread.Sleep(2);
+					System.Threading.Thread.Sleep(nSleepValue);
 				}
 			}
 		}
@@ -676,7 +676,7 @@ namespace Calsaria
 						SendPaddingCommands(aDevices[0]);
 					}
 
-					System.Threading.Thread.Sleep(2);
+					System.Threading.Thread.Sleep(nSleepValue);
 				}
 			}
 		}
@@ -960,7 +960,7 @@ namespace Calsaria
 						SendPaddingCommands(aDevices[0]);
 					}
 
-					System.Threading.Thread.Sleep(2);
+					System.Threading.Thread.Sleep(nSleepValue);
 				}
 			}
 		}

@@ -93,7 +93,7 @@ namespace Calsaria
             if (nCycleExecTimeSpan != nTotalExecTimeSpan ) SendPaddingCommands( aDevices[0]);   // Delayed sending of padding command
 
             // A short sleep keeps the poll loop from spinning while waiting for bytes.
-            Thread.Sleep(2);            
+            Thread.Sleep(nSleepValue);            
 
           }
 
@@ -221,7 +221,7 @@ namespace Calsaria
             // We can be sure all messages have been sent after the two WHILE loops above.
             if (nCycleExecTimeSpan != nTotalExecTimeSpan ) SendPaddingCommands( aDevices[0]);   // Delayed sending of padding command
 
-            Thread.Sleep(2);            
+            Thread.Sleep(nSleepValue);            
 
           }
 
@@ -344,7 +344,7 @@ namespace Calsaria
             // We can be sure all messages have been sent after the two WHILE loops above.
             if (nCycleExecTimeSpan != nTotalExecTimeSpan ) SendPaddingCommands( aDevices[0]);   // Delayed sending of padding command
 
-            Thread.Sleep(2);            
+            Thread.Sleep(nSleepValue);            
 
           }
 

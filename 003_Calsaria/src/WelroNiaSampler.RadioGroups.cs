@@ -114,7 +114,7 @@ namespace Calsaria
                     }
                     // A short sleep keeps the polling loop from spinning a CPU core while it waits
                     // for replies.
-                    Thread.Sleep(2);
+                    Thread.Sleep(nSleepValue);
                 }
             }
         }
@@ -237,7 +237,7 @@ namespace Calsaria
                         if (nCycleExecTimeSpan != nTotalExecTimeSpan)
                             SendPaddingCommands(aDevices[0]);
                     }
-                    Thread.Sleep(2);
+                    Thread.Sleep(nSleepValue);
                 }
             }
         }
@@ -365,7 +365,7 @@ namespace Calsaria
                         if (nCycleExecTimeSpan != nTotalExecTimeSpan)
                             SendPaddingCommands(aDevices[0]);
                     }
-                    Thread.Sleep(2);
+                    Thread.Sleep(nSleepValue);
                 }
             }
         }
@@ -635,7 +635,7 @@ namespace Calsaria
                         if (nCycleExecTimeSpan != nTotalExecTimeSpan)
                             SendPaddingCommands(aDevices[0]);
                     }
-                    Thread.Sleep(2);
+                    Thread.Sleep(nSleepValue);
                 }
             }
         }
@@ -881,7 +881,7 @@ namespace Calsaria
                         if (nCycleExecTimeSpan != nTotalExecTimeSpan)
                             SendPaddingCommands(aDevices[0]);
                     }
-                    Thread.Sleep(2);
+                    Thread.Sleep(nSleepValue);
                 }
             }
         }

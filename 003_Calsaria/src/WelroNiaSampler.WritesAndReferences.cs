@@ -124,7 +124,7 @@ namespace Calsaria
                     // Padding commands are sent only when a cycle is shorter than the total time,
                     // which means more than one cycle is planned.
                     if (nCycleExecTimeSpan != nTotalExecTimeSpan) SendPaddingCommands(aDevices[0]);
-                    Thread.Sleep(2);
+                    Thread.Sleep(nSleepValue);
                 }
             }
         }
@@ -245,7 +245,7 @@ namespace Calsaria
                     if (WelroNiaTimer.DelayExpiredSince(nCycleExecTimeSpan, nCycleTimeElapsed)) break;
                     if (ReceiveAndProcessResponseAndPendingListDone(aDevices[0].cPort)) return true;
                     if (nCycleExecTimeSpan != nTotalExecTimeSpan) SendPaddingCommands(aDevices[0]);
-                    Thread.Sleep(2);
+                    Thread.Sleep(nSleepValue);
                 }
             }
         }
@@ -345,7 +345,7 @@ namespace Calsaria
                         return true;
                     }
                     if (nCycleExecTimeSpan != nTotalExecTimeSpan) SendPaddingCommands(aDevices[0]);
-                    Thread.Sleep(2);
+                    Thread.Sleep(nSleepValue);
                 }
             }
         }
@@ -580,7 +580,7 @@ namespace Calsaria
                             }
                         }
                         if (nCycleExecTimeSpan != nTotalExecTimeSpan) SendPaddingCommands(aDevices[0]);
-                        Thread.Sleep(2);
+                        Thread.Sleep(nSleepValue);
                     }
                 }
             }
@@ -851,7 +851,7 @@ namespace Calsaria
                             }
                         }
                         if (nCycleExecTimeSpan != nTotalExecTimeSpan) SendPaddingCommands(aDevices[0]);
-                        Thread.Sleep(2);
+                        Thread.Sleep(nSleepValue);
                     }
                 }
             }
@@ -1021,7 +1021,7 @@ namespace Calsaria
                     if (WelroNiaTimer.DelayExpiredSince(nCycleExecTimeSpan, nCycleTimeElapsed)) break;
                     if (ReceiveAndProcessResponseAndPendingListDone(aDevices[0].cPort)) return true;
                     if (nCycleExecTimeSpan != nTotalExecTimeSpan) SendPaddingCommands(aDevices[0]);
-                    Thread.Sleep(2);
+                    Thread.Sleep(nSleepValue);
                 }
             }
         }
