@@ -82,29 +82,29 @@ namespace Calsaria
                             // A device key is the bus address padded to three digits plus the
                             // serial number, e.g. address 5 gives "005 - " followed by the serial.
                             RegistryKey pLevel0 = pRegisters.CreateSubKey(tDevice.cSensorsEntry.nRS485Address.ToString("D3") + " - " + tDevice.cSensorsEntry.cSerialNr);
-                            foreach (WelroNiaDevice tChptr1 in aListedDevices)
+                            foreach (WelroNiaDevice tLevel1Device in aListedDevices)
                             {
-                                if (object.ReferenceEquals(tChptr1.cPort,tPort) && !aSaved.Contains(tChptr1) && tChptr1.cSensorsEntry.cParentNr == tDevice.cSensorsEntry.cSerialNr)
+                                if (object.ReferenceEquals(tLevel1Device.cPort,tPort) && !aSaved.Contains(tLevel1Device) && tLevel1Device.cSensorsEntry.cParentNr == tDevice.cSensorsEntry.cSerialNr)
                                 {
-                                    if (!aSaved.Contains(tChptr1))
-                                        aSaved.Add(tChptr1);
-                                    RegistryKey pLevel1 = pLevel0.CreateSubKey(tChptr1.cSensorsEntry.nRS485Address.ToString("D3") + " - " + tChptr1.cSensorsEntry.cSerialNr);
-                                    foreach (WelroNiaDevice tChptr2 in aListedDevices)
+                                    if (!aSaved.Contains(tLevel1Device))
+                                        aSaved.Add(tLevel1Device);
+                                    RegistryKey pLevel1 = pLevel0.CreateSubKey(tLevel1Device.cSensorsEntry.nRS485Address.ToString("D3") + " - " + tLevel1Device.cSensorsEntry.cSerialNr);
+                                    foreach (WelroNiaDevice tLevel2Device in aListedDevices)
                                     {
-                                        if (object.ReferenceEquals(tChptr2.cPort,tPort) && !aSaved.Contains(tChptr2) && tChptr2.cSensorsEntry.cParentNr == tChptr1.cSensorsEntry.cSerialNr)
+                                        if (object.ReferenceEquals(tLevel2Device.cPort,tPort) && !aSaved.Contains(tLevel2Device) && tLevel2Device.cSensorsEntry.cParentNr == tLevel1Device.cSensorsEntry.cSerialNr)
                                         {
-                                            if (!aSaved.Contains(tChptr2))
-                                                aSaved.Add(tChptr2);
-                                            RegistryKey pLevel2 = pLevel1.CreateSubKey(tChptr2.cSensorsEntry.nRS485Address.ToString("D3") + " - " + tChptr2.cSensorsEntry.cSerialNr);
+                                            if (!aSaved.Contains(tLevel2Device))
+                                                aSaved.Add(tLevel2Device);
+                                            RegistryKey pLevel2 = pLevel1.CreateSubKey(tLevel2Device.cSensorsEntry.nRS485Address.ToString("D3") + " - " + tLevel2Device.cSensorsEntry.cSerialNr);
                                             // Nesting stops at this fourth level, so descendants
                                             // further down are not written.
-                                            foreach (WelroNiaDevice tChptr3 in aListedDevices)
+                                            foreach (WelroNiaDevice tLevel3Device in aListedDevices)
                                             {
-                                                if (object.ReferenceEquals(tChptr3.cPort,tPort) && !aSaved.Contains(tChptr3) && tChptr3.cSensorsEntry.cParentNr == tChptr2.cSensorsEntry.cSerialNr)
+                                                if (object.ReferenceEquals(tLevel3Device.cPort,tPort) && !aSaved.Contains(tLevel3Device) && tLevel3Device.cSensorsEntry.cParentNr == tLevel2Device.cSensorsEntry.cSerialNr)
                                                 {
-                                                    if (!aSaved.Contains(tChptr3))
-                                                        aSaved.Add(tChptr3);
-                                                    RegistryKey pLevel3 = pLevel2.CreateSubKey(tChptr3.cSensorsEntry.nRS485Address.ToString("D3") + " - " + tChptr3.cSensorsEntry.cSerialNr);
+                                                    if (!aSaved.Contains(tLevel3Device))
+                                                        aSaved.Add(tLevel3Device);
+                                                    RegistryKey pLevel3 = pLevel2.CreateSubKey(tLevel3Device.cSensorsEntry.nRS485Address.ToString("D3") + " - " + tLevel3Device.cSensorsEntry.cSerialNr);
 
                                                 }
                                             }

@@ -377,9 +377,9 @@ namespace Calsaria
 
       // This method writes all items to the dedicated queues
       public Int64 Dequeue_Responses( WelroNiaPort cPort) {
-        WelroNiaMsg cObject;
-        int pendingvar, devicevar;
-        bool repeat;
+        WelroNiaMsg cWelroNiaMsg;
+        int nPendingIndex, nDevicesIndex;
+        bool fServed;
         Int64 nMsgValidity;
 
         switch( cPort.eMsgType) {
@@ -402,28 +402,28 @@ namespace Calsaria
         // This drains every message waiting on the port. Each message is matched against at most
         // one pending entry.
         while (true) {            
-            cObject = cPort.DequeueMessage();  
-            if (cObject != null) {
+            cWelroNiaMsg = cPort.DequeueMessage();  
+            if (cWelroNiaMsg != null) {
 
-              repeat = false;
+              fServed = false;
 
                 // Direction: BottomUp. This ensures best results with the padding entries
-                pendingvar = nNumberOfItems - 1;
+                nPendingIndex = nNumberOfItems - 1;
                 // The search starts at the highest pending index and moves down. The first entry
                 // with a response procedure, a recent enough tail time and the same message number
-                // takes the message. Setting repeat ends the outer search, so a duplicate number
+                // takes the message. Setting fServed ends the outer search, so a duplicate number
                 // in a lower slot is never served by the same message.
-                while ((pendingvar >= 0) && ! repeat) {                  
-                  for (devicevar = 0; devicevar < nNumberOfDevices; devicevar++) {   // Device.Count is expected to be very small, in general between 1 and 4.                    
+                while ((nPendingIndex >= 0) && ! fServed) {                  
+                  for (nDevicesIndex = 0; nDevicesIndex < nNumberOfDevices; nDevicesIndex++) {   // Device.Count is expected to be very small, in general between 1 and 4.                    
                     // Matching needs all three conditions. A slot with a null procedure is free or
                     // finished and is skipped.
-                    if ((pResponseProc[pendingvar, devicevar] != null) && (nTailDateTime[pendingvar, devicevar] > nMsgValidity) && (cObject.nMsgNr == nPendingMsgNr[pendingvar, devicevar])) {                      
-                      pResponseProc[pendingvar, devicevar]( cObject, pendingvar, devicevar);
-                      repeat = true;
+                    if ((pResponseProc[nPendingIndex, nDevicesIndex] != null) && (nTailDateTime[nPendingIndex, nDevicesIndex] > nMsgValidity) && (cWelroNiaMsg.nMsgNr == nPendingMsgNr[nPendingIndex, nDevicesIndex])) {                      
+                      pResponseProc[nPendingIndex, nDevicesIndex]( cWelroNiaMsg, nPendingIndex, nDevicesIndex);
+                      fServed = true;
                       break;
                     }
                   }
-                  pendingvar = pendingvar - 1;
+                  nPendingIndex = nPendingIndex - 1;
                 }                
             }  else break;
         }
