@@ -1,8 +1,5 @@
 using System;
-using System.Threading;
 using System.Collections.Generic;
-using System.IO.Ports;
-using Calsaria;
 
 namespace Calsaria
 { 

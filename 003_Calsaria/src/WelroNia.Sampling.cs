@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Ports;
-  
+
 namespace Calsaria
   {
     public partial class WelroNia : IFWelroNia

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Ports;
 
 namespace Calsaria {
 	public partial class WelroNia : IFWelroNia {

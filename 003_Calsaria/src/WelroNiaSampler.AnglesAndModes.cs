@@ -1,7 +1,4 @@
-using System;
 using System.Collections.Generic;
-using System.IO.Ports;
-using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace Calsaria

@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Ports;
 using System.Threading;
 
 namespace Calsaria
 {
-    internal partial class WelroNiaSampler : Object
+    internal partial class WelroNiaSampler
     {
         /// <summary>
         /// Any reply marks the slot done for every device type, and no reply data is stored. The
