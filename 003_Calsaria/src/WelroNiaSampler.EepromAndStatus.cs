@@ -6,8 +6,6 @@ namespace Calsaria {
 	  {
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  /// <summary>
 	  /// Every operation in this file follows the same pattern. An empty list counts as success
 	  /// without sending anything. Otherwise the port queues are cleared, one pending slot per
@@ -47,8 +45,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  /// <summary>
 	  /// Only Levelmeter2000 ports get the reset through the protocol command. Devices on any other
 	  /// port type are counted as done without being sent anything.
@@ -77,8 +73,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  public bool RestoreUserMessMode(List<WelroNiaDevice> aDevices,
 	                                  long nCycleExecTimeSpan, long nTotalExecTimeSpan) {
 		if ( aDevices.Count>0 ) aDevices[0].cPort.ClearQueues(); else return true;
@@ -104,8 +98,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  /// <summary>
 	  /// This version is limited to ZeroPlus, MinilevelNT and ClinoPlus. Cube X and every other
 	  /// type are marked done at once, so they keep whatever data value they had before.
@@ -151,8 +143,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  public bool LM2000_ReadEepromByte(List<WelroNiaDevice> aDevices,
 	                                    long nCycleExecTimeSpan, long nTotalExecTimeSpan) {
 		if ( aDevices.Count>0 ) aDevices[0].cPort.ClearQueues(); else return true;
@@ -182,8 +172,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  /// <summary>
 	  /// This is the same read as the LM2000 variant, but for a wider set of types and without
 	  /// checking the bus address of the reply.
@@ -237,8 +225,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  public bool ReadEepromByte(List<WelroNiaDevice> aDevices,
 	                             long nCycleExecTimeSpan, long nTotalExecTimeSpan) {
 		if ( aDevices.Count>0 ) aDevices[0].cPort.ClearQueues(); else return true;
@@ -266,8 +252,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  /// <summary>
 	  /// Before calling, the caller must set the address and data fields on each device.
 	  /// </summary>
@@ -321,8 +305,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  public bool WriteEepromByte(List<WelroNiaDevice> aDevices,
 	                              long nCycleExecTimeSpan, long nTotalExecTimeSpan) {
 		if ( aDevices.Count>0 ) aDevices[0].cPort.ClearQueues(); else return true;
@@ -349,8 +331,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  public void WriteEepromPage_Command (int nPendingIndex, int nDevicesIndex,
 	                       List<WelroNiaDevice> aDevices, byte[] lpOutputExtendedData,
 		               ProcessResponse_ pResponseProc) {
@@ -395,8 +375,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  public bool WriteEepromPage(List<WelroNiaDevice> aDevices, byte[] lpOutputExtendedData,
 	                              long nCycleExecTimeSpan, long nTotalExecTimeSpan) {
 		if ( aDevices.Count>0 ) aDevices[0].cPort.ClearQueues(); else return true;
@@ -445,8 +423,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  /// <summary>
 	  /// This sends the same page again with the verify marker. A reply only marks the slot as
 	  /// done; no compare result is read here.
@@ -492,8 +468,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  /// <summary>
 	  /// This runs the same timing and timeout extension as WriteEepromPage, but sends verify
 	  /// commands.
@@ -540,8 +514,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  /// <summary>
 	  /// This is a protocol activity query, and the status is taken from the reply.
 	  /// </summary>
@@ -585,8 +557,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  /// <summary>
 	  /// There is one slot per device. Types that are not supported finish at once.
 	  /// </summary>
@@ -616,8 +586,6 @@ namespace Calsaria {
 
 
 	  #region WaitForResponseWithTimeout_State_PendingGenerics
-	  #region Types and Variables
-	  #endregion Types and Variables
 	  /// <summary>
 	  /// Builds the request for the serial number and bus address of one device. Blue-family types
 	  /// need only pending slot 0, and any higher slot is marked done without sending. The other
